@@ -374,7 +374,7 @@ public sealed class BackupStore(string connectionString, string directory,
                     using var manifest = new StreamWriter(
                         archive.CreateEntry("manifest.json").Open());
                     manifest.Write(JsonSerializer.Serialize(
-                        new { version = 1, createdAt = DateTimeOffset.UtcNow, brand = "RalvaTec" }));
+                        new { Version = 1, CreatedUtc = DateTimeOffset.UtcNow, Application = "RalvaTec" }));
                 }
                 var file = "ralvatec-" + DateTimeOffset.UtcNow.ToString("yyyyMMdd-HHmmss")
                     + "-" + Guid.NewGuid().ToString("N") + ".tpbackup";

@@ -2,12 +2,6 @@ using RalvaTec.Local.Storage;
 
 namespace RalvaTec.Local.Customers;
 
-// A preview row: the raw value plus how it would resolve. Error is set when
-// it can't be used; Duplicate is set when that recipient already exists and
-// would be skipped.
-public sealed record CustomerImportRow(
-    string Raw, string? Email, string? Mobile, string? Name, bool Duplicate, string? Error);
-
 public sealed record CustomerImportPreview(
     string Token, BillingMode Mode, IReadOnlyList<CustomerImportRow> Rows, string Currency = "GBP")
 {

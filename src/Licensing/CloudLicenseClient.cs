@@ -1,6 +1,7 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Microsoft.AspNetCore.SignalR.Client;
 using RalvaTec.Contracts.Management;
 using RalvaTec.Contracts.Remote;
 using RalvaTec.Local.Storage;

@@ -11,4 +11,4 @@ public static class PricingAvailability { public static IReadOnlyList<PriceOffer
  /// In daily mode a missing date falls back to MinuteRate; in per-bed mode an unknown, inactive or
  /// null bed gives null.
  /// </summary>
- public static long? MinuteRate(PricingConfiguration data,DateOnly date,int? bedNumber=null)=>data.Mode==BillingMode.CommonDaily?data.DailyPrices.FirstOrDefault(x=>x.Date==date)?.Rate??data.MinuteRate:data.BedPrices.FirstOrDefault(x=>x.Number==bedNumber&&x.Active)?.Rate; }
+ public static long? MinuteRate(PricingConfiguration data,DateOnly date,int? bedNumber=null)=>data.Mode==BillingMode.Minutes?data.DailyPrices.FirstOrDefault(x=>x.Date==date)?.Rate??data.MinuteRate:data.BedPrices.FirstOrDefault(x=>x.Number==bedNumber&&x.Active)?.Rate; }

@@ -5,7 +5,7 @@ using RalvaTec.Local.Workforce;
 
 namespace RalvaTec.Local.Settings;
 public sealed record SalonConfiguration(int SharedWalletAccountLimit=2,bool RefundUnusedMinutesAfterForceStop=false,long Revision=1){public string? InformationBackground{get;init;}public string[] InformationSlides{get;init;}=[];public int SlideSeconds{get;init;}=8;public Guid RemoteDataVersion{get;init;}public string RemoteDataAccess{get;init;}="none";public bool RemoteOwnerEnabled{get;init;}public string RemoteOwnerEmail{get;init;}="";}
-public sealed class SalonConfigurationStore(string connectionString,Func<LocalSession>? session=null)
+public sealed class SalonConfigurationStore(string connectionString,Func<LocalSession?>? session=null)
 {
     public static void Ensure(SqliteConnection db){using var c=db.CreateCommand();c.CommandText="""
     CREATE TABLE IF NOT EXISTS salon_configuration(singleton INTEGER PRIMARY KEY CHECK(singleton=1),

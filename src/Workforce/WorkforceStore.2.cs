@@ -116,6 +116,8 @@ public sealed partial class WorkforceStore {
         // Minutes are turned into instants using today's local offset for every date, so days on
         // the other side of an offset change shift by the difference.
         DateTimeOffset Moment(int minute) => new DateTimeOffset(date.ToDateTime(TimeOnly.MinValue), workClock.GetLocalNow().Offset).AddMinutes(minute);
+        // Now in minutes from this date's midnight: past 1440 on earlier days, negative on later ones.
+        var DayMinutes = (int)Math.Floor((now - Moment(0)).TotalMinutes);
         var bookings = DayBookings(db, tx, date);
         var desired = new HashSet<string>();
         using var cmd = db.CreateCommand(); cmd.Transaction = tx; cmd.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd"));

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
-using RalvaTec.Local.Security;
 using RalvaTec.Local.Storage;
 
 namespace RalvaTec.Local.Workforce;
@@ -59,10 +58,10 @@ public sealed partial class WorkforceStore
         var target = day.Shifts.SingleOrDefault(s => s.Number == shift);
         if(day.Closed || target is null)throw new ClientException("ScheduleOutsideHours");
         var today = DateOnly.FromDateTime(workClock.GetLocalNow().Date);
-        // Without an explicit mode, overtime implies Overtime, today implies Employee and any
+        // Without an explicit mode, overtime implies Overtime, today implies Cover and any
         // other date Planned; the mode must still agree with the overtime flag.
         var assignmentMode = requestedMode ?? (overtime ? CalendarAssignmentMode.Overtime
-            : date == today ? CalendarAssignmentMode.Employee : CalendarAssignmentMode.Planned);
+            : date == today ? CalendarAssignmentMode.Cover : CalendarAssignmentMode.Planned);
         if(!Enum.IsDefined(assignmentMode) ||
             (assignmentMode == CalendarAssignmentMode.Overtime) != overtime)
             throw new ClientException("ScheduleInvalid");
@@ -260,13 +259,13 @@ public sealed partial class WorkforceStore
             command.ExecuteNonQuery();}
     }
     public RalvaTec.Local.Storage.BillingMode EmployeeBilling
-    {get{Owner();return new RalvaTec.Local.Customers.CustomerStore(ju,null).Billing;}}
+    {get{Owner();return new RalvaTec.Local.Customers.CustomerStore(connectionString,null).Billing;}}
     public EmployeeCredit ReadEmployeeCredit(Guid employeeId)
     {Owner();using var db=Open();using var command=db.CreateCommand();
     command.CommandText="SELECT id FROM customers WHERE employee_id=$id";
     command.Parameters.AddWithValue("$id",employeeId.ToString());
     var id=command.ExecuteScalar() as string??throw new ClientException("CustomerChanged");
-    var customers=new RalvaTec.Local.Customers.CustomerStore(ju,null);
+    var customers=new RalvaTec.Local.Customers.CustomerStore(connectionString,null);
     return new EmployeeCredit(customers.Get(Guid.Parse(id),DateTimeOffset.UtcNow),customers.Billing);}
     public EmployeeCredit ReadOwnCredit()
     {using var db=Open();using var tx=db.BeginTransaction();
@@ -277,7 +276,7 @@ public sealed partial class WorkforceStore
     command.CommandText="SELECT id FROM customers WHERE employee_id=$id AND is_inactive=0";
     command.Parameters.AddWithValue("$id",user.EmployeeId.ToString());
     var id=command.ExecuteScalar() as string??throw new ClientException("CustomerChanged");tx.Commit();
-    var customers=new RalvaTec.Local.Customers.CustomerStore(ju,null);
+    var customers=new RalvaTec.Local.Customers.CustomerStore(connectionString,null);
     return new EmployeeCredit(customers.Get(Guid.Parse(id),DateTimeOffset.UtcNow),customers.Billing);}
     static void EnsureEmployeeCustomers(SqliteConnection db)
     {using var tx=db.BeginTransaction();using var command=db.CreateCommand();
@@ -299,4 +298,40 @@ public sealed partial class WorkforceStore
     // skips rows already in that state so repeated runs change nothing.
     command.CommandText="UPDATE customers SET is_staff=1,staff_monthly_limit=0,staff_remaining=0,staff_allowance_configured=1,revision=revision+1 WHERE employee_id IN(SELECT id FROM employees WHERE is_supervisor=1 AND deleted=0) AND (is_staff=0 OR staff_monthly_limit<>0 OR staff_allowance_configured=0)";
     command.ExecuteNonQuery();tx.Commit();}
+    /// <summary>
+    /// Keeps the employee's one customer account: inserted with the next number, or updated (name, contact, search text,
+    /// inactive flag) when a given customer revision still matches. Owners and supervisors carry no allowance; given staff
+    /// settings store the allowance as whole sessions, the unit checkout counts down; a demoted manager must be configured again.
+    /// </summary>
+    static void SyncEmployeeCustomer(SqliteConnection db,SqliteTransaction tx,string employeeId,string name,string phone,string email,bool active,string actor,DateTimeOffset now,EmployeeStaffSettings? staff,bool employmentLinked)
+    {using var command=db.CreateCommand();command.Transaction=tx;command.Parameters.AddWithValue("$employee",employeeId);
+    command.CommandText="SELECT is_owner,is_supervisor FROM employees WHERE id=$employee";bool owner,supervisor;
+    using(var reader=command.ExecuteReader()){reader.Read();owner=reader.GetBoolean(0);supervisor=reader.GetBoolean(1);}
+    command.CommandText="SELECT revision FROM customers WHERE employee_id=$employee";var revision=command.ExecuteScalar() as long?;
+    if(revision is not null&&staff?.CustomerRevision is { } seen&&seen!=revision)throw new ClientException("CustomerChanged");
+    var cut=name.LastIndexOf(' ');command.Parameters.AddWithValue("$first",cut<0?name:name[..cut]);command.Parameters.AddWithValue("$last",cut<0?"":name[(cut+1)..]);
+    command.Parameters.AddWithValue("$phone",phone);command.Parameters.AddWithValue("$email",email);command.Parameters.AddWithValue("$inactive",!active);
+    command.Parameters.AddWithValue("$search",RalvaTec.Local.Customers.CustomerStore.NormalizeSearch($"{name} {phone} {email}"));
+    command.Parameters.AddWithValue("$actor",actor);command.Parameters.AddWithValue("$now",now.ToString("O"));
+    command.Parameters.AddWithValue("$id",Guid.NewGuid().ToString());command.Parameters.AddWithValue("$period",RalvaTec.Local.Customers.StaffWeek.Period(now));
+    command.CommandText=revision is null
+        ?"INSERT INTO customers(id,first_name,last_name,phone,email,language,search_text,minute_balance,money_balance_minor,is_staff,staff_monthly_limit,staff_remaining,staff_period,is_inactive,note,created_by,created_at,updated_by,updated_at,number,employee_id) VALUES($id,$first,$last,$phone,$email,'en',$search,0,0,0,0,0,$period,$inactive,'',$actor,$now,$actor,$now,(SELECT coalesce(max(number),0)+1 FROM customers),$employee)"
+        :"UPDATE customers SET first_name=$first,last_name=$last,phone=$phone,email=$email,search_text=$search,is_inactive=$inactive,revision=revision+1,updated_by=$actor,updated_at=$now WHERE employee_id=$employee";
+    command.ExecuteNonQuery();
+    if(owner||supervisor)command.CommandText="UPDATE customers SET is_owner=$owner,is_staff=1,staff_monthly_limit=0,staff_remaining=0,staff_allowance_configured=1 WHERE employee_id=$employee";
+    else if(staff is not null)command.CommandText="UPDATE customers SET is_owner=0,is_staff=$staff,staff_monthly_limit=$limit,staff_remaining=CASE WHEN staff_monthly_limit=$limit AND staff_allowance_configured=1 THEN staff_remaining ELSE $limit END,staff_allowance_configured=1 WHERE employee_id=$employee";
+    else if(employmentLinked)command.CommandText="UPDATE customers SET is_owner=0,staff_allowance_configured=0 WHERE employee_id=$employee";
+    else return;
+    command.Parameters.AddWithValue("$owner",owner);command.Parameters.AddWithValue("$staff",staff?.Enabled??false);command.Parameters.AddWithValue("$limit",(long)(staff?.MonthlyAllowance??0));command.ExecuteNonQuery();}
+    /// <summary>
+    /// Gives each owner account without one its customer account, a staff member with no allowance limit.
+    /// </summary>
+    internal static void EnsureOwnerCustomer(SqliteConnection db,SqliteTransaction? tx)
+    {using var command=db.CreateCommand();command.Transaction=tx;
+    command.CommandText="SELECT id,username FROM accounts a WHERE NOT EXISTS(SELECT 1 FROM customers c WHERE c.owner_account_id=a.id)";
+    var missing=new List<(long Id,string Name)>();using(var reader=command.ExecuteReader())while(reader.Read())missing.Add((reader.GetInt64(0),reader.GetString(1)));
+    var now=DateTimeOffset.UtcNow;
+    command.CommandText="INSERT INTO customers(id,first_name,last_name,phone,email,language,search_text,minute_balance,money_balance_minor,is_staff,staff_monthly_limit,staff_remaining,staff_period,note,created_by,created_at,updated_by,updated_at,number,owner_account_id,is_owner,staff_allowance_configured) VALUES($id,$name,'','','','en',$search,0,0,1,0,0,$period,'','System',$now,'System',$now,(SELECT coalesce(max(number),0)+1 FROM customers),$account,1,1)";
+    foreach(var (id,name) in missing){command.Parameters.Clear();command.Parameters.AddWithValue("$now",now.ToString("O"));command.Parameters.AddWithValue("$period",RalvaTec.Local.Customers.StaffWeek.Period(now));
+        command.Parameters.AddWithValue("$id",Guid.NewGuid().ToString());command.Parameters.AddWithValue("$name",name);command.Parameters.AddWithValue("$search",RalvaTec.Local.Customers.CustomerStore.NormalizeSearch(name));command.Parameters.AddWithValue("$account",id);command.ExecuteNonQuery();}}
 }

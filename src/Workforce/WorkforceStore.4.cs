@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using RalvaTec.Contracts;
-using RalvaTec.Contracts.Customers;
 using RalvaTec.Contracts.Management;
 using RalvaTec.Local.Customers;
 using RalvaTec.Local.Storage;
@@ -75,6 +74,51 @@ public sealed partial class WorkforceStore
     /// Marking the row as queued stops it from being returned again; an unknown id changes nothing.
     /// </summary>
     internal void LeaveEmailAccepted(Guid request){using var db=Open();using var c=db.CreateCommand();c.CommandText="UPDATE leave_email_outbox SET queued_at=$now WHERE request_id=$id";c.Parameters.AddWithValue("$now",DateTimeOffset.UtcNow.ToString("O"));c.Parameters.AddWithValue("$id",request.ToString());c.ExecuteNonQuery();}
+    /// <summary>
+    /// The day's shifts, read inside the caller's transaction: a stored day rule wins; otherwise the
+    /// resolved opening, split at the second shift start when the day has two shifts and one is set.
+    /// </summary>
+    static WorkDay Day(SqliteConnection db, SqliteTransaction? tx, DateOnly date)
+    {
+        var (opening, shifts, second) = ResolveOpening(db, tx, date);
+        using var c = db.CreateCommand();
+        c.Transaction = tx;
+        c.CommandText = "SELECT payload FROM work_day_rules WHERE date=$date";
+        c.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd"));
+        if (c.ExecuteScalar() is string rule)
+        {
+            var custom = JsonSerializer.Deserialize<List<WorkShift>>(rule)!;
+            return new(date, custom.Count == 0, opening.Holiday, custom, true);
+        }
+        if (opening.Closed) return new(date, true, opening.Holiday, [], false);
+        return new(date, false, opening.Holiday, shifts == 2 && second is { } split ? [new WorkShift(1, opening.Opens, split), new WorkShift(2, split, opening.Closes)] : [new WorkShift(1, opening.Opens, opening.Closes)], false);
+    }
+    /// <summary>
+    /// The day's single opening window, ignoring day rules; kept even when the day is closed.
+    /// </summary>
+    static WorkDay OpeningWithoutOverride(SqliteConnection db, SqliteTransaction? tx, DateOnly date)
+    {
+        var (opening, _, _) = ResolveOpening(db, tx, date);
+        return new(date, opening.Closed, opening.Holiday, [new WorkShift(1, opening.Opens, opening.Closes)], false);
+    }
+    /// <summary>
+    /// Unsaved hours use the defaults of ReadHours and ReadHolidayHours. Shift count and second
+    /// start come from the holiday entry when it overrides the week, else from the weekday.
+    /// </summary>
+    static (EffectiveOpening Opening, int ShiftCount, int? SecondShiftStarts) ResolveOpening(SqliteConnection db, SqliteTransaction? tx, DateOnly date)
+    {
+        using var c = db.CreateCommand();
+        c.Transaction = tx;
+        c.CommandText = "SELECT (SELECT payload FROM opening_hours WHERE singleton=1),(SELECT payload FROM holiday_hours WHERE singleton=1)";
+        using var r = c.ExecuteReader();
+        r.Read();
+        var week = r.IsDBNull(0) ? Enumerable.Range(0, 7).Select(day => new OpeningDay(day, true, 540, 1080, 2, null, null, null)).ToList() : JsonSerializer.Deserialize<List<OpeningDay>>(r.GetString(0))!;
+        var holidays = r.IsDBNull(1) ? Enum.GetValues<SalonHoliday>().Select(x => new HolidayOpening(x, true, true, 540, 1080, 2, null)).ToList() : JsonSerializer.Deserialize<List<HolidayOpening>>(r.GetString(1))!;
+        var opening = OpeningCalendar.Resolve(date, new(0, week), new(0, holidays));
+        if (holidays.FirstOrDefault(x => x.Holiday == opening.Holiday && !x.UseWeeklyHours) is { } holiday) return (opening, holiday.ShiftCount, holiday.SecondShiftStarts);
+        var weekday = week.Single(x => x.Day == ((int)date.DayOfWeek + 6) % 7);
+        return (opening, weekday.ShiftCount, weekday.SecondShiftStarts);
+    }
     static List<OpeningScheduleDay> CaptureOpeningSchedule(SqliteConnection db, SqliteTransaction tx)
     {
         using var c = db.CreateCommand();
@@ -141,7 +185,7 @@ public sealed partial class WorkforceStore
             )
                 throw new ClientException("ScheduleBooked");
             var missingNumbers = snapshot
-                .Bookings.Select(row => row.ShiftNumber)
+                .Bookings.Select(row => row.Shift)
                 .Concat(snapshot.Requests.Select(row => row.Intent.Shift))
                 .Where(number => !day.Shifts.Any(shift => shift.Number == number))
                 .ToHashSet();
@@ -158,7 +202,7 @@ public sealed partial class WorkforceStore
                 )
                 {
                     var rows = snapshot
-                        .Bookings.Where(row => row.ShiftNumber == number)
+                        .Bookings.Where(row => row.Shift == number)
                         .Select(row => (row.Starts, row.Ends))
                         .Concat(
                             snapshot.Requests.Where(row => row.Intent.Shift == number)
@@ -206,11 +250,11 @@ public sealed partial class WorkforceStore
             // shift 1.
             var bookings = snapshot
                 .Bookings.Select(row =>
-                    row.ShiftNumber != 2 || day.Shifts.Any(shift => shift.Number == 2)
+                    row.Shift != 2 || day.Shifts.Any(shift => shift.Number == 2)
                         ? row
                         : row with
                         {
-                            ShiftNumber = 1,
+                            Shift = 1,
                         }
                 )
                 .ToList();
@@ -223,7 +267,7 @@ public sealed partial class WorkforceStore
                         other.Id != row.Id
                         && row.OverlapsRule(
                             other.EmployeeId,
-                            other.ShiftNumber,
+                            other.Shift,
                             other.Starts,
                             other.Ends
                         )
@@ -266,13 +310,13 @@ public sealed partial class WorkforceStore
                     )
                 )
                     throw new ClientException("ScheduleBooked");
-                // The stored basis lists the booking ids the request was made against; it is
+                // The stored basis lists the bookings, by id, the request was made against; it is
                 // rebuilt from the rewritten bookings with the same ids, and the revision is
                 // raised.
                 using var anchorBasis = JsonDocument.Parse(request.Basis);
                 var anchoredIds = anchorBasis
                     .RootElement.EnumerateArray()
-                    .Select(row => row.GetGuid())
+                    .Select(row => row.GetProperty("Id").GetGuid())
                     .ToHashSet();
                 var basis = BookingBasis(bookings.Where(row => anchoredIds.Contains(row.Id)));
                 using var update = db.CreateCommand();

@@ -2,17 +2,16 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using RalvaTec.Contracts;
-using RalvaTec.Local.Messages;
 using RalvaTec.Local.Storage;
 
 namespace RalvaTec.Local.Workforce;
 
 public sealed partial class WorkforceStore
 {
-    public WorkforceStore(string connectionString, Func<LocalSession> session, TimeProvider? attendanceClock = null)
+    public WorkforceStore(string connectionString, Func<LocalSession?> session, TimeProvider? attendanceClock = null)
     {
-        ju = connectionString;
-        jv = session;
+        this.connectionString = connectionString;
+        sessionProvider = session;
         workClock = attendanceClock ?? TimeProvider.System;
     }
 
@@ -303,7 +302,7 @@ PRAGMA user_version=8;
     private SqliteConnection Open()
     {
         // Each call opens its own connection, which the caller owns and must dispose.
-        var db = new SqliteConnection(ju);
+        var db = new SqliteConnection(connectionString);
         db.Open();
         return db;
     }

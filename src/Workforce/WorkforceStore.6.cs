@@ -13,10 +13,10 @@ public sealed partial class WorkforceStore {
     /// The second read makes sure the actor returned comes from the state after the recheck.
     /// </summary>
     private string Owner() {
-        var requested = jv();
+        var requested = sessionProvider();
         if (requested is null || !requested.IsOwner) throw new ClientException("ManagementOnly");
         CheckSession();
-        var current = jv();
+        var current = sessionProvider();
         if (current is null || !current.IsOwner) throw new ClientException("ManagementOnly");
         return current.Actor;
     }
@@ -37,10 +37,10 @@ public sealed partial class WorkforceStore {
         if (id is null && string.IsNullOrEmpty(input.Password)) input = input with { Password = "user1234", RequirePasswordChange = true };
         // An explicit role wins. Otherwise the legacy flags pick one, in the order owner,
         // supervisor, stock permission. The flags are then rewritten from the role, so every role
-        // except Employee gets stock permission.
-        var role = input.Role ?? (input.IsOwner ? EmployeeRole.CoOwner : input.IsSupervisor ? EmployeeRole.SalonManager : input.CanAdjustShopStock ? EmployeeRole.StockController : EmployeeRole.Employee);
+        // except Staff gets stock permission.
+        var role = input.Role ?? (input.IsOwner ? EmployeeRole.CoOwner : input.IsSupervisor ? EmployeeRole.SalonManager : input.CanAdjustShopStock ? EmployeeRole.StockAssistant : EmployeeRole.Staff);
         if (!Enum.IsDefined(role)) throw new ClientException("EmployeeInvalid");
-        input = input with { IsOwner = role == EmployeeRole.CoOwner, IsSupervisor = role == EmployeeRole.SalonManager, CanAdjustShopStock = role != EmployeeRole.Employee };
+        input = input with { IsOwner = role == EmployeeRole.CoOwner, IsSupervisor = role == EmployeeRole.SalonManager, CanAdjustShopStock = role != EmployeeRole.Staff };
         var name = input.Name.Trim();
         var username = input.Username.Trim();
         var phone = input.Phone.Trim();
@@ -197,7 +197,7 @@ public sealed partial class WorkforceStore {
         return valid ? new(new LocalSession(Guid.Parse(id), display, owner, revision, supervisor, mustChange), null) : new(null, "InvalidCredentials");
     }
     public void CheckSession() {
-        var current = jv() ?? throw new ClientException("InvalidCredentials");
+        var current = sessionProvider() ?? throw new ClientException("InvalidCredentials");
         // Owner sessions with no employee row have nothing to recheck.
         if (current.EmployeeId is null && current.IsOwner) return;
         using var connection = Open();
@@ -210,6 +210,22 @@ public sealed partial class WorkforceStore {
         command.Parameters.AddWithValue("$owner", current.IsOwner);
         command.Parameters.AddWithValue("$supervisor", current.IsSupervisor);
         if ((long)command.ExecuteScalar()! != 1) throw new ClientException("EmployeeSessionEnded");
+    }
+    /// <summary>
+    /// The CheckSession rule, read inside the caller's transaction; writer is accepted and not used.
+    /// </summary>
+    LocalSession Current(SqliteConnection db, SqliteTransaction? tx, bool writer = true) {
+        var current = sessionProvider() ?? throw new ClientException("InvalidCredentials");
+        if (current.EmployeeId is null) return current.IsOwner ? current : throw new ClientException("InvalidCredentials");
+        using var command = db.CreateCommand();
+        command.Transaction = tx;
+        command.CommandText = "SELECT count(*) FROM employees WHERE id=$id AND active=1 AND revision=$revision AND is_owner=$owner AND is_supervisor=$supervisor";
+        command.Parameters.AddWithValue("$id", current.EmployeeId.ToString());
+        command.Parameters.AddWithValue("$revision", current.Revision);
+        command.Parameters.AddWithValue("$owner", current.IsOwner);
+        command.Parameters.AddWithValue("$supervisor", current.IsSupervisor);
+        if ((long)command.ExecuteScalar()! != 1) throw new ClientException("EmployeeSessionEnded");
+        return current;
     }
     public OpeningWeek ReadHours() {
         Owner();

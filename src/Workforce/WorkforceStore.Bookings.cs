@@ -2,9 +2,7 @@ using System.Data;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using RalvaTec.Contracts;
-using RalvaTec.Local.Database;
 using RalvaTec.Local.Storage;
-using RalvaTec.Message;
 
 namespace RalvaTec.Local.Workforce;
 
@@ -203,6 +201,29 @@ public sealed partial class WorkforceStore
             command.CommandText="CREATE UNIQUE INDEX IF NOT EXISTS attendance_calendar_source ON attendance_entries(calendar_source) WHERE calendar_source IS NOT NULL";
             command.ExecuteNonQuery();
         }
+    }
+    /// <summary>
+    /// Leave, the first shape of work_bookings (EnsureCalendarAssignments rebuilds it) and the
+    /// per-day shift rules; runs before EnsureLeaveEmail.
+    /// </summary>
+    internal static void EnsurePlanningTables(SqliteConnection db)
+    {
+        using var command=db.CreateCommand();
+        command.CommandText="""
+        CREATE TABLE IF NOT EXISTS employee_leave(id TEXT PRIMARY KEY,employee_id TEXT NOT NULL REFERENCES employees(id),starts TEXT NOT NULL,ends TEXT NOT NULL,note TEXT NOT NULL,status TEXT NOT NULL CHECK(status IN('Pending','Approved','Rejected','Cancelled')),decision_reason TEXT NOT NULL DEFAULT '');
+        CREATE TABLE IF NOT EXISTS work_bookings(date TEXT NOT NULL,shift INTEGER NOT NULL CHECK(shift IN(1,2)),employee_id TEXT NOT NULL REFERENCES employees(id),PRIMARY KEY(date,shift));
+        CREATE TABLE IF NOT EXISTS work_day_rules(date TEXT PRIMARY KEY,payload TEXT NOT NULL);
+        """;
+        command.ExecuteNonQuery();
+    }
+    static void EnsureWeeklyRoster(SqliteConnection db)
+    {
+        using var command=db.CreateCommand();
+        command.CommandText="""
+        CREATE TABLE IF NOT EXISTS weekly_roster_versions(id INTEGER PRIMARY KEY,effective_from TEXT NOT NULL,payload TEXT NOT NULL,actor TEXT NOT NULL,author_id TEXT);
+        CREATE TABLE IF NOT EXISTS weekly_roster_applied(date TEXT PRIMARY KEY,version INTEGER NOT NULL);
+        """;
+        command.ExecuteNonQuery();
     }
     static WorkBooking Booking(SqliteDataReader r,WorkDay day)
     {

@@ -12,7 +12,7 @@ public sealed partial class WorkforceStore
     /// </summary>
     const string AttendanceColumns="id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source";
     const string RequestColumns="r.id,r.creator_id,r.creator_name,r.employee_id,e.name,r.date,r.intent,r.basis,r.state,r.revision";
-    readonly TimeProvider workClock;string dataDirectory=null!;Func<LocalSession> sessionProvider=null!;
+    readonly TimeProvider workClock;string dataDirectory=null!;string connectionString=null!;Func<LocalSession?> sessionProvider=null!;
 
     /// <summary>
     /// Older pending entries that already have an end are approved in one transaction. Their audit
@@ -116,17 +116,17 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
             var role=ClockPlan(db,tx,date,starts,e);
             // When the clock plan marks a cover, the start is stored as Regular, and a kind chosen
             // by the caller is rejected as stale.
-            if(role.Cover)
+            if(role.IsTan)
             {
                 if(kind is not null)throw new ClientException("WorkforceChanged");kind="Regular";
             }
             else
             {
                 if(kind is not ("Cover" or "Support" or "Overtime"))throw new ClientException("WorkStartChoiceRequired");
-                if(kind=="Cover")_=role.Replaces??throw new ClientException("WorkCoverUnavailable");
+                if(kind=="Cover")_=role.ReplacesId??throw new ClientException("WorkCoverUnavailable");
                 // Overtime never records a replaced person. For Cover and Support, the planned
                 // replacement comes from the clock plan, and the kind also becomes the reason.
-                replaces=kind=="Overtime"?null:role.Replaces;reason=kind;
+                replaces=kind=="Overtime"?null:role.ReplacesId;reason=kind;
             }
         }
         kind??=replaces is null?"Regular":"Cover";
@@ -154,10 +154,11 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
         if((long)resolve.ExecuteScalar()!>0)throw new ClientException("ScheduleLeaveConflict");
         // Support or overtime without a replaced person has no planned booking, so Guid.Empty
         // matches no booking row and leaves shift null. Otherwise the booking looked up belongs to
-        // the replaced person when there is one, and to the worker when there isn't.
+        // the replaced person when there is one, and to the worker when there isn't; of several,
+        // one still running at the start minute comes first.
         var planned=kind is "Support" or "Overtime"&&replaces is null?Guid.Empty:replaces??e;
-        resolve.Parameters.AddWithValue("$planned",planned.ToString());
-        resolve.CommandText="SELECT b.shift,e.name FROM work_bookings b JOIN employees e ON e.id=b.employee_id WHERE b.date=$date AND b.employee_id=$planned";
+        resolve.Parameters.AddWithValue("$planned",planned.ToString());resolve.Parameters.AddWithValue("$minute",starts);
+        resolve.CommandText="SELECT b.shift,e.name FROM work_bookings b JOIN employees e ON e.id=b.employee_id WHERE b.date=$date AND b.employee_id=$planned ORDER BY b.ends<=$minute,b.starts";
         int? shift=null;var replacedName="";
         using(var r=resolve.ExecuteReader()) if(r.Read()){shift=r.GetInt32(0);replacedName=r.GetString(1);}
         // A replacement needs the replaced person to be booked that day, or there is nothing to
