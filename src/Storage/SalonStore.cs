@@ -147,6 +147,7 @@ CREATE TABLE IF NOT EXISTS shop_stock_events(id INTEGER PRIMARY KEY,product_id T
         var settings = Beds.SalonConfiguration.Read();
         if (!settings.RemoteOwnerEnabled || settings.RemoteDataAccess == "none" || job.OwnerEmail != settings.RemoteOwnerEmail) return new("Refused", null);
         if (job.Action != "read" || job.CustomerId is not { } id) return new("Unsupported", null);
+        // The job comes from the cloud, not from whoever is signed in here, so the read takes no local session.
         try { return new("Done", JsonSerializer.SerializeToElement(new CustomerStore(ConnectionString, null).Get(id, now))); }
         catch (ClientException exception) { return new(exception.Code, null); }
     }

@@ -212,21 +212,9 @@ public sealed partial class WorkforceStore {
         if ((long)command.ExecuteScalar()! != 1) throw new ClientException("EmployeeSessionEnded");
     }
     /// <summary>
-    /// The CheckSession rule, read inside the caller's transaction; writer is accepted and not used.
+    /// The session a job starts with, checked by CheckSession; db, tx and writer are accepted and not used.
     /// </summary>
-    LocalSession Current(SqliteConnection db, SqliteTransaction? tx, bool writer = true) {
-        var current = sessionProvider() ?? throw new ClientException("InvalidCredentials");
-        if (current.EmployeeId is null) return current.IsOwner ? current : throw new ClientException("InvalidCredentials");
-        using var command = db.CreateCommand();
-        command.Transaction = tx;
-        command.CommandText = "SELECT count(*) FROM employees WHERE id=$id AND active=1 AND revision=$revision AND is_owner=$owner AND is_supervisor=$supervisor";
-        command.Parameters.AddWithValue("$id", current.EmployeeId.ToString());
-        command.Parameters.AddWithValue("$revision", current.Revision);
-        command.Parameters.AddWithValue("$owner", current.IsOwner);
-        command.Parameters.AddWithValue("$supervisor", current.IsSupervisor);
-        if ((long)command.ExecuteScalar()! != 1) throw new ClientException("EmployeeSessionEnded");
-        return current;
-    }
+    LocalSession Current(SqliteConnection db, SqliteTransaction? tx, bool writer = true) { CheckSession(); return sessionProvider()!; }
     public OpeningWeek ReadHours() {
         Owner();
         using var connection = Open();

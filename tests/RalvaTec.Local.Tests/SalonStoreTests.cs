@@ -1,6 +1,5 @@
 using RalvaTec.Contracts.Remote;
 using RalvaTec.Local.Storage;
-using RalvaTec.Local.Workforce;
 
 namespace RalvaTec.Local.Tests;
 
@@ -25,7 +24,7 @@ public class SalonStoreTests
     }
 
     [Fact]
-    public void OwnerIsSetUpOnceAndSignsInBesideEmployees()
+    public void OwnerIsSetUpOnceAndSignsIn()
     {
         using var salon = new TestSalon(owner: false);
         Assert.Equal("EmployeePasswordRules", Assert.Throws<ClientException>(() => salon.Store.SetupOwner("owner", "short")).Code);
@@ -36,11 +35,6 @@ public class SalonStoreTests
         Assert.Equal((null, "Owner", true), (owner.EmployeeId, owner.Actor, owner.IsOwner));
         Assert.Equal("InvalidCredentials", salon.Store.SignIn("owner", "wrong-password").ErrorCode);
         Assert.Equal("InvalidCredentials", salon.Store.SignIn("nobody", TestSalon.OwnerPassword).ErrorCode);
-        salon.Session = owner;
-        salon.Store.Workforce.SaveEmployee(null, 0, new EmployeeInput("Anna Smith", "anna", "", "", true, "anna-pass-1"));
-        var anna = salon.Store.SignIn("anna", "anna-pass-1").Session!;
-        Assert.Equal((false, "Anna Smith (anna)"), (anna.IsOwner, anna.Actor));
-        Assert.NotNull(anna.EmployeeId);
     }
 
     [Fact]

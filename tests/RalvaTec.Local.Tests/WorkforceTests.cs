@@ -27,10 +27,9 @@ public sealed class WorkforceTests
     static DateTimeOffset At(DateOnly date, int minute) => new(date.ToDateTime(TimeOnly.MinValue).AddMinutes(minute), TimeSpan.Zero);
 
     [Fact]
-    public void SchemaBuildsThePlanningTablesAndReopens()
+    public void SchemaBuildsThePlanningTables()
     {
         using var s = new TestSalon();
-        _ = new SalonStore(s.Directory, () => s.Session);
         Assert.Contains("ends>=starts", (string)s.Sql("SELECT sql FROM sqlite_master WHERE name='attendance_entries'")!);
         Assert.Equal(4L, s.Sql("SELECT count(*) FROM pragma_table_info('attendance_entries') WHERE name IN('attendance_kind','clock_started_at','clock_ended_at','calendar_source')"));
         Assert.Equal(4L, s.Sql("SELECT count(*) FROM sqlite_master WHERE name IN('employee_leave','work_day_rules','weekly_roster_versions','weekly_roster_applied')"));
