@@ -110,7 +110,7 @@ CREATE TABLE IF NOT EXISTS shop_stock_events(id INTEGER PRIMARY KEY,product_id T
     /// <summary>Set by a restore and cleared by the next successful activation; while set, the licensed cloud jobs stand down.</summary>
     public bool RecoveryRequiresOnline => File.Exists(Path.Combine(directory, "recovery-needs-online"));
 
-    public void ConfirmRecoveryOnline() => File.Delete(Path.Combine(directory, "recovery-needs-online"));
+    internal void ConfirmRecoveryOnline() => File.Delete(Path.Combine(directory, "recovery-needs-online"));
 
     /// <summary>A fresh installation has an empty server, token and key and no lease.</summary>
     public Installation ReadInstallation()
@@ -125,7 +125,7 @@ CREATE TABLE IF NOT EXISTS shop_stock_events(id INTEGER PRIMARY KEY,product_id T
     }
 
     /// <summary>Keeps the installation id; the lease is stored as JSON with default options, as restore reads it back.</summary>
-    public void SaveActivation(string server, string deviceToken, string publicKey, SignedLicense lease, DateTimeOffset now)
+    internal void SaveActivation(string server, string deviceToken, string publicKey, SignedLicense lease, DateTimeOffset now)
     {
         using var db = Open();
         using var c = db.CreateCommand();

@@ -131,13 +131,13 @@ public sealed partial class WorkforceStore {
             Audit(db, tx, old.Id.ToString(), "AttendanceCompletedAutomatically", "System", null, JsonSerializer.Serialize(new { plannedEnds = old.PlannedEnds }));
         }
         foreach (var booking in bookings.Where(r => r.Ends > r.Starts)) {
-            cmd.Parameters.Clear(); cmd.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd")); cmd.Parameters.AddWithValue("$employee", booking.EmployeeId.ToString()); cmd.CommandText = "SELECT starts,coalesce(ends,1440) FROM attendance_entries WHERE date=$date AND employee_id=$employee AND calendar_source IS NULL AND status IN('Pending','Approved') ORDER BY starts";
+            cmd.Parameters.Clear(); cmd.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd")); cmd.Parameters.AddWithValue("$employee", booking.EmployeeId.ToString()); cmd.CommandText = "SELECT starts,coalesce(ends,1440) FROM attendance_entries WHERE date=$date AND (employee_id=$employee OR (replaces_id=$employee AND attendance_kind='Cover')) AND calendar_source IS NULL AND status IN('Pending','Approved') ORDER BY starts";
             var windows = new List<(int Item1, int Item2)>(); using (var r = cmd.ExecuteReader()) while (r.Read()) windows.Add((r.GetInt32(0), r.GetInt32(1)));
             var parts = new List<(int Item1, int Item2)> {(booking.Starts, booking.Ends)};
-            // Each clocked or manual window cuts the booking interval into the parts before and
-            // after it. Example: booking 480-1020 with a manual entry 600-720 leaves 480-600 and
-            // 720-1020. Empty pieces are dropped, and open manual entries count as running to
-            // 1440.
+            // Each clocked or manual window of the booked person, or of someone covering them, cuts
+            // the booking interval into the parts before and after it. Example: booking 480-1020
+            // with a manual entry 600-720 leaves 480-600 and 720-1020. Empty pieces are dropped,
+            // and open manual entries count as running to 1440.
             foreach (var old in windows) parts = parts.SelectMany(p => old.Item2 > p.Item1 && old.Item1 < p.Item2 ? new[] {(p.Item1, Math.Min(p.Item2, old.Item1)), (Math.Max(p.Item1, old.Item2), p.Item2)}.Where(b => b.Item2 > b.Item1) : new[] {p}).ToList();
             foreach (var (starts, ends) in parts) {
                 // Slices starting in the future are left out of desired, so an already created row

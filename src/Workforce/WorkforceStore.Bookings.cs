@@ -272,6 +272,23 @@ public sealed partial class WorkforceStore
         // untouched day.
         return Convert.ToInt64(command.ExecuteScalar()??0);
     }
+    /// <summary>
+    /// Each day's shifts, bookings and revision from <paramref name="from"/> to <paramref name="to"/>,
+    /// and the leave rows overlapping that range; any signed-in session may read it.
+    /// </summary>
+    public EmployeeCalendar ReadCalendar(DateOnly from,DateOnly to)
+    {
+        using var db=Open();using var tx=db.BeginTransaction();Current(db,tx,false);
+        var days=new List<WorkDay>();var bookings=new List<WorkBooking>();var revisions=new Dictionary<DateOnly,long>();
+        for(var date=from;date<=to;date=date.AddDays(1)){days.Add(Day(db,tx,date));bookings.AddRange(DayBookings(db,tx,date));revisions[date]=CalendarRevision(db,tx,date);}
+        using var command=db.CreateCommand();command.Transaction=tx;
+        command.CommandText="SELECT l.id,l.employee_id,e.name,l.starts,l.ends,l.note,l.status,l.decision_reason FROM employee_leave l JOIN employees e ON e.id=l.employee_id WHERE l.starts<=$to AND l.ends>=$from ORDER BY l.starts,l.id";
+        command.Parameters.AddWithValue("$from",from.ToString("yyyy-MM-dd"));command.Parameters.AddWithValue("$to",to.ToString("yyyy-MM-dd"));
+        var leave=new List<LeaveRequest>();using var reader=command.ExecuteReader();
+        while(reader.Read())leave.Add(new(Guid.Parse(reader.GetString(0)),Guid.Parse(reader.GetString(1)),reader.GetString(2),DateOnly.ParseExact(reader.GetString(3),"yyyy-MM-dd"),
+            DateOnly.ParseExact(reader.GetString(4),"yyyy-MM-dd"),reader.GetString(5),reader.GetString(6),reader.GetString(7)));
+        return new(days,bookings,leave,revisions);
+    }
     static void CalendarChanged(SqliteConnection db,SqliteTransaction tx,DateOnly date)
     {
         using var command=db.CreateCommand();command.Transaction=tx;

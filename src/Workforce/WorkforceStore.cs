@@ -85,13 +85,14 @@ PRAGMA user_version=16;
         using var c=db.CreateCommand();c.Transaction=tx;
         // Entries overlap when start is before the other end and end is after the other start. An
         // open end counts as 1440. The check covers the worker's own entries, entries where
-        // someone covers them, and, if a replaced person is given, that person's entries as well.
+        // someone covers them, and, if a replaced person is given, that person's entries that the
+        // calendar did not make (the sync cuts those around the cover) and covers of them.
         // An empty $replaces turns that last branch off.
         c.CommandText="""
 SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status IN('Pending','Approved')
   AND starts<$end AND coalesce(ends,1440)>$start
   AND (employee_id=$employee OR (replaces_id=$employee AND attendance_kind='Cover')
-    OR ($replaces<>'' AND (employee_id=$replaces OR (replaces_id=$replaces AND attendance_kind='Cover'))));
+    OR ($replaces<>'' AND ((employee_id=$replaces AND calendar_source IS NULL) OR (replaces_id=$replaces AND attendance_kind='Cover'))));
 """;
         c.Parameters.AddWithValue("$id",exclude.ToString());c.Parameters.AddWithValue("$date",date.ToString("yyyy-MM-dd"));
         c.Parameters.AddWithValue("$employee",employee.ToString());c.Parameters.AddWithValue("$replaces",replaces?.ToString()??"");

@@ -341,6 +341,7 @@ public sealed class CheckoutTests : IDisposable
         var late = Tan(2);
         var quote = Co.Quote(customer, [late], true);
         clock.Advance(TimeSpan.FromDays(396));
+        Assert.Equal(0L, salon.Store.Customers.Get(customer, clock.GetUtcNow()).MinuteBalance);
         Refused("CheckoutChanged", () => Co.Pay(new(Guid.NewGuid(), customer, [late], true, quote.Token, PaymentMethod.Cash, quote.DueMinor)));
         Assert.Equal(0L, Balance(customer));
         Assert.Equal(1L, salon.Sql("SELECT count(*) FROM customer_events WHERE action='CreditExpired' AND minutes_before=20 AND minutes_after=0"));

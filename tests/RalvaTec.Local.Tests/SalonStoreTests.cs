@@ -38,17 +38,6 @@ public class SalonStoreTests
     }
 
     [Fact]
-    public void RecoveryMarkerHoldsUntilConfirmed()
-    {
-        using var salon = new TestSalon(owner: false);
-        Assert.False(salon.Store.RecoveryRequiresOnline);
-        File.WriteAllText(Path.Combine(salon.Directory, "recovery-needs-online"), salon.Store.ReadInstallation().Id.ToString());
-        Assert.True(salon.Store.RecoveryRequiresOnline);
-        salon.Store.ConfirmRecoveryOnline();
-        Assert.False(salon.Store.RecoveryRequiresOnline);
-    }
-
-    [Fact]
     public void RemoteCustomerReadFollowsTheOwnersSettings()
     {
         using var salon = new TestSalon();

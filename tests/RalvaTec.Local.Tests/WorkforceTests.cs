@@ -349,19 +349,59 @@ public sealed class WorkforceTests
     }
 
     [Fact]
-    public void RemoveTodaysOvertime()
+    public void CalendarIsReadAndActedOn()
     {
         using var s = Open();
         var w = s.Store.Workforce;
+        var owner = s.Session;
         var anna = Hire(s, "anna");
         var ben = Hire(s, "ben");
         w.AssignCalendarInterval(Today, 1, 0, 720, ben, 0, mode: CalendarAssignmentMode.Planned);
-        w.AssignCalendarInterval(Today, 2, 720, 1439, ben, 1, mode: CalendarAssignmentMode.Planned);
+        w.AssignCalendarInterval(Today, 2, 720, 1439, anna, 1, mode: CalendarAssignmentMode.Planned);
         w.AssignCalendarInterval(Today, 1, 100, 200, anna, 2, overtime: true);
-        var id = Guid.Parse((string)s.Sql("SELECT booking_id FROM work_bookings WHERE kind='Overtime'")!);
-        w.RemoveCalendarOvertime(new(anna, "anna", Today, 1, 100, 200, "Overtime", id, null, TestSalon.OwnerName, "Accepted", 1, CalendarAssignmentMode.Overtime, true), 3);
-        Assert.Equal(0L, s.Sql("SELECT count(*) FROM work_bookings WHERE kind='Overtime'"));
-        Assert.Equal(4, Rev(s, Today));
+        s.Session = SignIn(s, "anna");
+        w.RequestLeave(Today.AddDays(1), Today.AddDays(1), "trip");
+        var calendar = w.ReadCalendar(Today, Today.AddDays(1));
+        Assert.Equal([Today, Today.AddDays(1)], calendar.Days.Select(d => d.Date));
+        Assert.Equal([(ben, "Regular"), (anna, "Overtime"), (anna, "Regular")], calendar.Bookings.Select(b => (b.EmployeeId, b.Kind)));
+        Assert.Equal((3L, 0L), (calendar.Revisions![Today], calendar.Revisions[Today.AddDays(1)]));
+        s.Session = owner;
+        w.RemoveCalendarOvertime(calendar.Bookings.Single(b => b.Kind == "Overtime"), calendar.Revisions[Today]);
+        var leave = Assert.Single(calendar.Leave);
+        Assert.Equal((anna, "anna", "Pending"), (leave.EmployeeId, leave.Name, leave.Status));
+        w.DecideLeave(leave.Id, "Approved", "ok");
+        calendar = w.ReadCalendar(Today, Today.AddDays(1));
+        Assert.Equal((2, 4L, "Approved"), (calendar.Bookings.Count, calendar.Revisions![Today], calendar.Leave.Single().Status));
+    }
+
+    [Fact]
+    public void CoverCutsTheCoveredPersonsScheduledAttendance()
+    {
+        var day = Today.AddDays(-3);
+        var clock = new FakeTimeProvider(At(day.AddDays(-1), 1380));
+        using var s = Open(clock);
+        var w = s.Store.Workforce;
+        var anna = Hire(s, "anna");
+        var ben = Hire(s, "ben");
+        var cleo = Hire(s, "cleo");
+        w.SaveHours(Week(2, first: anna, late: ben), day);
+        // A cover recorded by the owner: anna's automatic entry stops where it begins and resumes after it.
+        clock.SetUtcNow(At(day, 900));
+        var recorded = w.StartAttendance(day, 500, "sick", replaces: anna, employee: cleo);
+        w.EndAttendance(recorded, 1, 700, "sick");
+        w.SynchronizeScheduledAttendance();
+        string Automatic() => (string)s.Sql("SELECT group_concat(span) FROM (SELECT date||':'||starts||'-'||ends AS span FROM attendance_entries WHERE employee_id=$e AND calendar_source IS NOT NULL AND status='Approved' ORDER BY date,starts)", E(anna))!;
+        Assert.Equal($"{day:yyyy-MM-dd}:0-500,{day:yyyy-MM-dd}:700-720", Automatic());
+        // A cover clocked while anna's synced shift runs; the next sync ends her entry at its start.
+        clock.SetUtcNow(At(day.AddDays(1), 600));
+        w.SynchronizeScheduledAttendance();
+        s.Session = SignIn(s, "ben");
+        var cover = w.StartCurrentWork("Cover");
+        clock.Advance(TimeSpan.FromMinutes(30));
+        w.SynchronizeScheduledAttendance();
+        Assert.True(w.EndCurrentWork());
+        Assert.Equal(anna.ToString(), s.Sql("SELECT replaces_id FROM attendance_entries WHERE id=$e", E(cover)));
+        Assert.EndsWith($",{day.AddDays(1):yyyy-MM-dd}:0-600", Automatic());
     }
 
     [Fact]
