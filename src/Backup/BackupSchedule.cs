@@ -23,11 +23,12 @@ public static class BackupSchedule
     }
 
     /// <summary>
-    /// Mirror of LatestDue, searching forward for the first due time strictly after now.
+    /// Mirror of LatestDue, searching forward for the first due time strictly after now; it starts
+    /// at yesterday, whose due time may roll past midnight into today.
     /// </summary>
     public static DateTime? NextDue(DateTime now, OpeningWeek week, HolidayHours holidays, int minutesAfterClosing)
     {
-        for (var offset = 0; offset < 370; offset++)
+        for (var offset = -1; offset < 370; offset++)
         {
             var day = DateOnly.FromDateTime(now).AddDays(offset);
             var opening = OpeningCalendar.Resolve(day, week, holidays);

@@ -289,7 +289,8 @@ public sealed class BackupStore(string connectionString, string directory,
                 .ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException
-            or CryptographicException or SqliteException or ClientException)
+            or CryptographicException or SqliteException or ClientException
+            or InvalidDataException or JsonException)
         {
             // Never let a failed run make backups look healthy.
             try

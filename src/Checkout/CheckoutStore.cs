@@ -516,7 +516,8 @@ PRAGMA user_version=22;
         for (var i = 0; i < lines.Count; i++)
         {
             if (lines[i].Item.Kind != CartItemKind.Tanning) continue;
-            if (!useCredit && account?.Staff != true) continue;
+            // Service sessions are free, so they use no credit or allowance.
+            if (!useCredit && account?.Staff != true || account?.Service == true) continue;
             var required = billing == BillingMode.Minutes ? lines[i].Item.Minutes : lines[i].AmountMinor;
             // Staff with no allowance left may still tan, but only on their own balance; an
             // unconfigured allowance always blocks.

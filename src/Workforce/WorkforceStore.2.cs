@@ -113,9 +113,8 @@ public sealed partial class WorkforceStore {
     }
 
     private void SyncWorkDay(SqliteConnection db, SqliteTransaction tx, DateOnly date, DateTimeOffset now) {
-        // Minutes are turned into instants using today's local offset for every date, so days on
-        // the other side of an offset change shift by the difference.
-        DateTimeOffset Moment(int minute) => new DateTimeOffset(date.ToDateTime(TimeOnly.MinValue), workClock.GetLocalNow().Offset).AddMinutes(minute);
+        // Minutes are turned into instants using the local offset in force at that minute.
+        DateTimeOffset Moment(int minute) { var local = date.ToDateTime(TimeOnly.MinValue).AddMinutes(minute); return new DateTimeOffset(local, workClock.LocalTimeZone.GetUtcOffset(local)); }
         // Now in minutes from this date's midnight: past 1440 on earlier days, negative on later ones.
         var DayMinutes = (int)Math.Floor((now - Moment(0)).TotalMinutes);
         var bookings = DayBookings(db, tx, date);
@@ -149,11 +148,12 @@ public sealed partial class WorkforceStore {
                 // The id is the first 16 bytes of a SHA-256 over the source key, so the same
                 // booking slice always maps to the same row id across sync runs.
                 var clockId = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes("RalvaTec.Calendar:" + source)).AsSpan(0, 16)); var active = end <= now;
-                cmd.Parameters.Clear(); cmd.Parameters.AddWithValue("$source", source); cmd.CommandText = "SELECT id,status FROM attendance_entries WHERE calendar_source=$source";
-                string? existing = null, oldStatus = null; using (var r = cmd.ExecuteReader()) if (r.Read()) { existing = r.GetString(0); oldStatus = r.GetString(1); }
+                cmd.Parameters.Clear(); cmd.Parameters.AddWithValue("$source", source); cmd.CommandText = "SELECT id,status,decided_by FROM attendance_entries WHERE calendar_source=$source";
+                string? existing = null, oldStatus = null; var decided = false; using (var r = cmd.ExecuteReader()) if (r.Read()) { existing = r.GetString(0); oldStatus = r.GetString(1); decided = oldStatus is "Rejected" or "Cancelled" && r.GetString(2) != "System"; }
                 // A slice already in its target state is skipped, so repeated syncs do not bump
-                // the revision or write duplicate audit entries.
-                var target = active ? "Approved" : "Pending"; if (oldStatus == target) continue;
+                // the revision or write duplicate audit entries; one rejected or cancelled by a
+                // person keeps that decision.
+                var target = active ? "Approved" : "Pending"; if (oldStatus == target || decided) continue;
                 cmd.Parameters.Clear();
                 cmd.Parameters.AddWithValue("$id", clockId.ToString()); cmd.Parameters.AddWithValue("$source", source); cmd.Parameters.AddWithValue("$employee", booking.EmployeeId.ToString()); cmd.Parameters.AddWithValue("$name", booking.Name); cmd.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd")); cmd.Parameters.AddWithValue("$starts", starts); cmd.Parameters.AddWithValue("$ends", active ? ends : DBNull.Value);
                 cmd.Parameters.AddWithValue("$shift", booking.Shift); cmd.Parameters.AddWithValue("$plannedEnd", ends); cmd.Parameters.AddWithValue("$kind", booking.Kind); cmd.Parameters.AddWithValue("$status", target); cmd.Parameters.AddWithValue("$startAt", start.ToString("O")); cmd.Parameters.AddWithValue("$endAt", active ? end.ToString("O") : DBNull.Value); cmd.Parameters.AddWithValue("$now", now.ToString("O"));

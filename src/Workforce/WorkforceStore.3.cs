@@ -131,8 +131,9 @@ public sealed partial class WorkforceStore
                 "AND starts<$end AND coalesce(ends,1440)>$start";
             regulated.Parameters.AddWithValue("$date",date.ToString("yyyy-MM-dd"));
             regulated.Parameters.AddWithValue("$employee",removed.EmployeeId.ToString());
-            regulated.Parameters.AddWithValue("$start",planningWindow ? removed.Starts : starts);
-            regulated.Parameters.AddWithValue("$end",planningWindow ? removed.Ends : ends);
+            // A planned assignment or an edit drops the whole row, so its whole window is checked.
+            regulated.Parameters.AddWithValue("$start",planningWindow || editRow is not null ? removed.Starts : starts);
+            regulated.Parameters.AddWithValue("$end",planningWindow || editRow is not null ? removed.Ends : ends);
             if((long)regulated.ExecuteScalar()! > 0)throw new ClientException("CalendarManualReviewRequired");
         }
         // Only the matching shift block is replaced; overtime is never removed by accident.
@@ -292,7 +293,7 @@ public sealed partial class WorkforceStore
     foreach(var person in missing)SyncEmployeeCustomer(db,tx,person.Id,person.Name,person.Phone,person.Email,
         person.Active,"System",DateTimeOffset.UtcNow,null,false);
     // Owners and supervisors never carry a staff allowance.
-    command.CommandText="UPDATE customers SET is_owner=1,is_staff=1,staff_monthly_limit=0,staff_remaining=0,staff_allowance_configured=1 WHERE employee_id IN(SELECT id FROM employees WHERE is_owner=1 AND deleted=0) AND (is_owner=0 OR is_staff=0 OR staff_monthly_limit<>0 OR staff_allowance_configured=0)";
+    command.CommandText="UPDATE customers SET is_owner=1,is_staff=1,staff_monthly_limit=0,staff_remaining=0,staff_allowance_configured=1,revision=revision+1 WHERE employee_id IN(SELECT id FROM employees WHERE is_owner=1 AND deleted=0) AND (is_owner=0 OR is_staff=0 OR staff_monthly_limit<>0 OR staff_allowance_configured=0)";
     command.ExecuteNonQuery();
     // Supervisors are marked as staff with a zero allowance; like the owner update, the condition
     // skips rows already in that state so repeated runs change nothing.

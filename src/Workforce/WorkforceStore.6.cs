@@ -32,9 +32,6 @@ public sealed partial class WorkforceStore {
     }
     public void SaveEmployee(Guid? id, long revision, EmployeeInput input) {
         var actor = Owner();
-        // New accounts without a password get the shared default and must change it at first
-        // sign-in.
-        if (id is null && string.IsNullOrEmpty(input.Password)) input = input with { Password = "user1234", RequirePasswordChange = true };
         // An explicit role wins. Otherwise the legacy flags pick one, in the order owner,
         // supervisor, stock permission. The flags are then rewritten from the role, so every role
         // except Staff gets stock permission.
@@ -108,8 +105,7 @@ public sealed partial class WorkforceStore {
         }
         var salt = RandomNumberGenerator.GetBytes(16);
         // A new account with an empty password gets an empty hash, but a new account never reaches
-        // here with one: an empty password is replaced by the default and must be 8 to 128
-        // characters.
+        // here with one: its password must be 8 to 128 characters.
         var hash = input.Password.Length == 0 ? [] : Rfc2898DeriveBytes.Pbkdf2(input.Password, salt, 210_000, HashAlgorithmName.SHA256, 32);
         var employeeId = id ?? Guid.NewGuid();
         // The row id is bound only now, after the demotion queries above have used the original
@@ -134,8 +130,8 @@ public sealed partial class WorkforceStore {
         command.ExecuteNonQuery();
         if (id is null || input.Password.Length > 0) {
             command.CommandText = "UPDATE employees SET must_change_password=$required WHERE id=$id";
-            // The default password always forces a change on next sign-in, even when the caller
-            // left RequirePasswordChange false.
+            // The well-known password user1234 always forces a change on next sign-in, even when
+            // the caller left RequirePasswordChange false.
             command.Parameters.AddWithValue("$required", input.RequirePasswordChange || input.Password == "user1234");
             command.ExecuteNonQuery();
         }

@@ -129,6 +129,9 @@ public class BackupTests
         health = b.ReportHealth();
         Assert.Equal((true, state.Created), (health.BackupEnabled, health.LastBackup));
         Assert.True(health.NextBackup > DateTimeOffset.Now);
+        File.WriteAllText(Path.Combine(salon.Directory, "backup-settings.json"), "{");
+        await Assert.ThrowsAsync<JsonException>(() => b.RunAsync(false, day.AddHours(10)));
+        Assert.Equal("BackupFailed", b.ReadState().Error);
     }
 
     [Fact]

@@ -297,11 +297,12 @@ public sealed class CheckoutTests : IDisposable
     [Fact]
     public void ServiceAndStaffRules()
     {
-        var service = Customer(0); Set(service, "is_service=1");
+        var service = Customer(20); Set(service, "is_service=1");
         Refused("ServiceReasonRequired", () => Co.Quote(service, [Tan()], false));
         Refused("CheckoutInvalid", () => Co.Quote(customer, [Tan() with { ServiceReason = "Lamp test" }], false));
         var serviced = Tan() with { ServiceReason = "Lamp test" };
-        Assert.Equal(0L, Pay(service, false, [serviced]).DueMinor);
+        Assert.Equal(0L, Pay(service, true, [serviced]).DueMinor);
+        Assert.Equal(20L, Balance(service));
         Assert.Equal(1L, salon.Sql("SELECT count(*) FROM owner_alert_outbox WHERE event_key=$k", ("$k", $"service:{serviced.Id}")));
 
         var staff = Customer(0); Set(staff, "is_staff=1,staff_monthly_limit=2,staff_allowance_configured=0");

@@ -13,8 +13,8 @@ public sealed class WorkforceTests
     static OpeningWeek Week(long revision, int second = 720, Guid? first = null, Guid? late = null)
         => new(revision, Enumerable.Range(0, 7).Select(d => new OpeningDay(d, false, 0, 1439, 2, second, first, late)).ToList());
     static TestSalon Open(TimeProvider? clock = null) { var s = new TestSalon(clock); s.Store.Workforce.SaveHours(Week(1)); return s; }
-    static EmployeeInput Input(string user, EmployeeRole role = EmployeeRole.Staff, string email = "", string password = "") => new(user, user, "", email, true, password, Role: role);
-    static Guid Hire(TestSalon s, string user, EmployeeRole role = EmployeeRole.Staff, string email = "", string password = "", EmployeeStaffSettings? staff = null, Guid? customer = null)
+    static EmployeeInput Input(string user, EmployeeRole role = EmployeeRole.Staff, string email = "", string password = "user1234") => new(user, user, "", email, true, password, Role: role);
+    static Guid Hire(TestSalon s, string user, EmployeeRole role = EmployeeRole.Staff, string email = "", string password = "user1234", EmployeeStaffSettings? staff = null, Guid? customer = null)
     {
         s.Store.Workforce.SaveEmployee(null, 0, Input(user, role, email, password) with { Staff = staff, CustomerId = customer });
         return s.Store.Workforce.List().Single(e => e.Username == user).Id;
@@ -59,6 +59,7 @@ public sealed class WorkforceTests
         Assert.Equal("UsernameTaken", Throws(() => Hire(s, TestSalon.OwnerName)));
         Assert.Equal("UsernameTaken", Throws(() => Hire(s, "ANNA")));
         Assert.Equal("EmployeePasswordRules", Throws(() => Hire(s, "dan", password: "1234567")));
+        Assert.Equal("EmployeePasswordRules", Throws(() => Hire(s, "dan", password: "")));
         Assert.Equal("SupervisorEmailRequired", Throws(() => Hire(s, "dan", EmployeeRole.SalonManager)));
         Assert.Equal("WorkforceChanged", Throws(() => w.SaveEmployee(anna, 2, Input("anna"))));
         Assert.Equal("EmployeeInvalid", Throws(() => w.SaveEmployee(anna, 1, Input("anna") with { CustomerId = Guid.NewGuid() })));
@@ -215,6 +216,15 @@ public sealed class WorkforceTests
         w.StartAttendance(past, 100, "late", employee: ben);
         w.AssignCalendarInterval(past, 1, 0, 720, ben, 0);
         Assert.Equal("CalendarManualReviewRequired", Throws(() => w.AssignCalendarInterval(past, 1, 0, 720, anna, Rev(s, past))));
+        // An edit that shortens cleo's cover drops her whole row, so her attendance before the new window counts.
+        var earlier = today.AddDays(-2);
+        var cleo = Hire(s, "cleo");
+        w.AssignCalendarInterval(earlier, 1, 0, 720, ben, 0);
+        w.AssignCalendarInterval(earlier, 2, 720, 1439, anna, 1);
+        w.EndAttendance(w.StartAttendance(earlier, 100, "early", employee: cleo), 1, 200, "early");
+        w.AssignCalendarInterval(earlier, 1, 0, 720, cleo, 2, mode: CalendarAssignmentMode.Cover);
+        var row = w.ReadCalendar(earlier, earlier).Bookings.Single(b => b.EmployeeId == cleo);
+        Assert.Equal("CalendarManualReviewRequired", Throws(() => w.AssignCalendarInterval(earlier, 1, 300, 720, ben, 3, mode: CalendarAssignmentMode.Cover, editBooking: row.Id)));
     }
 
     [Fact]
@@ -224,6 +234,7 @@ public sealed class WorkforceTests
         var clock = new FakeTimeProvider(At(day.AddDays(-1), 1380));
         using var s = Open(clock);
         var w = s.Store.Workforce;
+        var owner = s.Session;
         var anna = Hire(s, "anna");
         var carl = Hire(s, "carl");
         w.AssignCalendarInterval(day, 1, 0, 720, anna, 0);
@@ -234,10 +245,13 @@ public sealed class WorkforceTests
         var state = w.ReadAutomaticWorkClock();
         Assert.True(state.ScheduledNow);
         Assert.True(state.OpenEntry!.Automatic);
+        s.Session = owner;
+        w.DecideAttendance(state.OpenEntry.Id, state.OpenEntry.Revision, "Cancelled", "sent home");
         // W5: the first sync early next morning closes yesterday's open manual entry at its planned end.
         clock.SetUtcNow(At(day.AddDays(2), 60));
         w.SynchronizeScheduledAttendance();
         Assert.Equal("Approved720", s.Sql("SELECT status||ends FROM attendance_entries WHERE employee_id=$e AND calendar_source IS NULL", E(carl)));
+        Assert.Equal("Cancelled", s.Sql("SELECT group_concat(status) FROM attendance_entries WHERE employee_id=$e", E(anna)));
         s.Sql("UPDATE work_calendar_sync SET last_utc=$t", ("$t", clock.GetUtcNow().AddMinutes(10).ToString("O")));
         Assert.Equal("ClockChanged", Throws(w.SynchronizeScheduledAttendance));
     }
