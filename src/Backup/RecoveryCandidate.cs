@@ -78,11 +78,11 @@ public sealed class RecoveryCandidate:IDisposable
 
         if(continuationFolder!=null)
         {
-            var transaction=new BackupStore(
+            var store=new BackupStore(
                 "",
                 safeTarget,
                 Session);
-            var target=transaction.RegisterTarget(continuationFolder);
+            var target=store.RegisterTarget(continuationFolder);
             settings=cloud
                 ?settings with{Drive=target,Enabled=true}
                 :settings with{Usb=target,Enabled=true};

@@ -209,8 +209,6 @@ UPDATE sqlite_sequence SET seq=MAX(seq,$sequence) WHERE name='tanning_queue';
         var confirming = false;
         if (queueStatus == "Started")
         {
-            // A started booking may be cancelled only after its preparation
-            // cancellation was confirmed by the bed, or offline by the owner.
             read.CommandText = "SELECT count(*) FROM usb_preparation_cancellations WHERE queue_id=$id AND state='Confirmed'";
             // Started bookings can be cancelled only once the bed has confirmed a preparation
             // cancellation, or when the owner cancels offline.
@@ -267,16 +265,16 @@ UPDATE sqlite_sequence SET seq=MAX(seq,$sequence) WHERE name='tanning_queue';
             // Restore may return less than requested when restored lots have expired.
             credited = CreditExpiry.Restore(db, tx, customer.Value, mode, id, credited, now);
         }
-        var period2 = StaffWeek.Period(now, time.LocalTimeZone);
+        var currentPeriod = StaffWeek.Period(now, time.LocalTimeZone);
         // An allowance session is returned only within the same staff period and never above the
         // monthly limit.
-        var staffCredit2 = !unlimitedStaff && staff && queuePeriod == period2 && period == period2
+        var staffReturned = !unlimitedStaff && staff && queuePeriod == currentPeriod && period == currentPeriod
             ? Math.Min(staffCredit, Math.Max(0, limit - remaining)) : 0;
         var minuteBalance = checked(minutes + (mode == BillingMode.Minutes ? credited : 0));
         var moneyBalance = checked(money + (mode == BillingMode.MoneyBalance ? credited : 0));
         if (minuteBalance > 1_000_000 || moneyBalance > 100_000_000)
             throw new ClientException("CheckoutBalanceLimit");
-        var receipt = new QueueCancellation(id, customerName, mode, original.Currency, credited, staffCredit2, paid, original.Method);
+        var receipt = new QueueCancellation(id, customerName, mode, original.Currency, credited, staffReturned, paid, original.Method);
         using var write = db.CreateCommand(); write.Transaction = tx;
         write.Parameters.AddWithValue("$status", queueStatus);
         // The status guard makes a concurrent change abort the cancellation.
@@ -284,11 +282,11 @@ UPDATE sqlite_sequence SET seq=MAX(seq,$sequence) WHERE name='tanning_queue';
         write.Parameters.AddWithValue("$id", id.ToString());
         write.Parameters.AddWithValue("$customer", (object?)customer?.ToString() ?? DBNull.Value);
         if (write.ExecuteNonQuery() != 1) throw new ClientException("QueueCancellationUnavailable");
-        if (credited > 0 || staffCredit2 > 0)
+        if (credited > 0 || staffReturned > 0)
         {
             write.CommandText = "UPDATE customers SET minute_balance=$minutes,money_balance_minor=$money,staff_remaining=$staff,revision=revision+1,updated_by=$actor,updated_at=$now WHERE id=$customer";
             write.Parameters.AddWithValue("$minutes", minuteBalance); write.Parameters.AddWithValue("$money", moneyBalance);
-            write.Parameters.AddWithValue("$staff", remaining + staffCredit2);
+            write.Parameters.AddWithValue("$staff", remaining + staffReturned);
             write.Parameters.AddWithValue("$actor", actor); write.Parameters.AddWithValue("$now", now.ToString("O")); write.ExecuteNonQuery();
             write.CommandText = "INSERT INTO customer_events(customer_id,action,actor,occurred_at,reason,minutes_before,minutes_after,money_before,money_after,staff_before,staff_after) VALUES($customer,'QueueCreditReturned',$actor,$now,$reason,$mb,$minutes,$cb,$money,$sb,$staff)";
             write.Parameters.AddWithValue("$reason", id.ToString()); write.Parameters.AddWithValue("$mb", minutes); write.Parameters.AddWithValue("$cb", money);

@@ -19,7 +19,7 @@ public sealed partial class CheckoutStore
         using var read = db.CreateCommand();
         read.CommandText = "SELECT customer_id FROM tanning_queue WHERE id=$q";
         read.Parameters.AddWithValue("$q", queue.ToString());
-        if (read.ExecuteScalar() is string customer) CreditExpiry.Prepare(database, time.GetUtcNow(), Guid.Parse(customer));
+        if (read.ExecuteScalar() is string customer) CreditExpiry.Prepare(connectionString, time.GetUtcNow(), Guid.Parse(customer));
     }
 
     public QueueEditQuote QuoteQueueEdit(Guid queue, int bed, int minutes, bool useCredit)

@@ -19,7 +19,7 @@ public sealed partial class CheckoutStore(string connectionString,
     /// this long, so a full simulated run after the start signal takes 40 seconds.
     /// </summary>
     public const int BedOneStageSeconds = 20;
-    private readonly string database = connectionString;
+    private readonly string connectionString = connectionString;
     private readonly Func<LocalSession?> currentSession = session;
     private bool controllerOperations;
     private readonly TimeProvider time = clock ?? TimeProvider.System;
@@ -100,18 +100,18 @@ AND NOT EXISTS(SELECT 1 FROM bed_one_simulation s WHERE s.queue_id=q.id)
             string.IsNullOrWhiteSpace(input.QuoteToken)) throw new ClientException("CheckoutInvalid");
         var validatedItems = ValidateItems(input.Items);
         // Credit expiry is prepared on its own connection before the checkout transaction opens.
-        if (input.CustomerId is not null) CreditExpiry.Prepare(database, time.GetUtcNow(), input.CustomerId);
+        if (input.CustomerId is not null) CreditExpiry.Prepare(connectionString, time.GetUtcNow(), input.CustomerId);
         using var db = Open(); using var tx = db.BeginTransaction(); var actor = Actor(db, tx);
         // The replay key includes the normalised item order and the acting user, so the same id
         // replayed by another user does not match.
-        var requestHash = JsonSerializer.Serialize(new { Input = input with { Items = validatedItems }, Actor = actor });
+        var request = JsonSerializer.Serialize(new { Input = input with { Items = validatedItems }, Actor = actor });
         using (var replay = db.CreateCommand())
         {
             replay.Transaction = tx; replay.CommandText = "SELECT request,receipt FROM checkout_receipts WHERE id=$id";
             replay.Parameters.AddWithValue("$id", input.Id.ToString());
             using var r = replay.ExecuteReader(); if (r.Read())
             {
-                if (r.GetString(0) != requestHash) throw new ClientException("CheckoutInvalid");
+                if (r.GetString(0) != request) throw new ClientException("CheckoutInvalid");
                 return JsonSerializer.Deserialize<CheckoutReceipt>(r.GetString(1))!;
             }
         }
@@ -136,7 +136,7 @@ AND NOT EXISTS(SELECT 1 FROM bed_one_simulation s WHERE s.queue_id=q.id)
         using var write = db.CreateCommand(); write.Transaction = tx;
         write.CommandText = "INSERT INTO checkout_receipts(id,request,receipt,customer_id,actor,paid_at) VALUES($id,$request,$receipt,$customer,$actor,$now)";
         write.Parameters.AddWithValue("$id", input.Id.ToString());
-        write.Parameters.AddWithValue("$request", requestHash);
+        write.Parameters.AddWithValue("$request", request);
         write.Parameters.AddWithValue("$receipt", JsonSerializer.Serialize(receipt));
         write.Parameters.AddWithValue("$customer", (object?)input.CustomerId?.ToString() ?? DBNull.Value);
         write.Parameters.AddWithValue("$actor", actor); write.Parameters.AddWithValue("$now", now.ToString("O")); write.ExecuteNonQuery();
@@ -238,10 +238,10 @@ VALUES($customer,'ServiceSessionBooked',$actor,$now,$reason,$minutes,$minutes,$m
         {
             // Expiry lots follow the balance: bought offers add lots and tanning lines consume
             // paid credit, never staff allowance.
-            foreach (var gift in quote.Lines.Where(l => l.Item.Kind == CartItemKind.Offer)) CreditExpiry.Purchase(db, tx,
-                activeCustomer, quote.Mode, gift.CreditUnits, now, gift.ExpiryMonths);
-            foreach (var use in quote.Lines.Where(l => l.Item.Kind == CartItemKind.Tanning)) CreditExpiry.Consume(db, tx,
-                activeCustomer, quote.Mode, use.CreditUsedUnits - use.StaffUsedUnits, use.Item.Id);
+            foreach (var offer in quote.Lines.Where(l => l.Item.Kind == CartItemKind.Offer)) CreditExpiry.Purchase(db, tx,
+                activeCustomer, quote.Mode, offer.CreditUnits, now, offer.ExpiryMonths);
+            foreach (var tanning in quote.Lines.Where(l => l.Item.Kind == CartItemKind.Tanning)) CreditExpiry.Consume(db, tx,
+                activeCustomer, quote.Mode, tanning.CreditUsedUnits - tanning.StaffUsedUnits, tanning.Item.Id);
         }
         // The customer row is rewritten only when credit was bought or used, with before and after
         // values kept in an event.
@@ -352,7 +352,7 @@ PRAGMA user_version=22;
     {
         // Foreign keys are switched on for every connection this store opens.
         var db = new SqliteConnection(
-            new SqliteConnectionStringBuilder(database) { ForeignKeys = true }.ToString());
+            new SqliteConnectionStringBuilder(connectionString) { ForeignKeys = true }.ToString());
         db.Open(); return db;
     }
 
@@ -426,7 +426,7 @@ PRAGMA user_version=22;
     /// </summary>
     public CheckoutQuote Quote(Guid? customerId, IReadOnlyList<CartItem> items, bool useCredit, Guid? guestId = null)
     {
-        if (customerId is not null) CreditExpiry.Prepare(database, time.GetUtcNow(), customerId);
+        if (customerId is not null) CreditExpiry.Prepare(connectionString, time.GetUtcNow(), customerId);
         using var db = Open(); using var tx = db.BeginTransaction();
         Actor(db, tx);
         return QuoteIn(db, tx, customerId, ValidateItems(items), useCredit, time.GetUtcNow(), guestId);
@@ -535,13 +535,13 @@ PRAGMA user_version=22;
                 ? Cost(lines[i].UnitPriceMinor, required - staff - paid) : lines[i].AmountMinor - staff - paid;
             lines[i] = lines[i] with { AmountMinor = remainder, CreditUsedUnits = staff + paid, StaffUsedUnits = staff };
         }
-        var receipt = new CheckoutQuote("", currency, billing, today, customerId, account?.Revision ?? 0,
+        var quote = new CheckoutQuote("", currency, billing, today, customerId, account?.Revision ?? 0,
             balance, offered, before, staffRemaining, unlimitedStaff, staffUsed, lines.Sum(l => l.AmountMinor), lines,
             guestId);
-        if (receipt.DueMinor > 100_000_000) throw new ClientException("CheckoutInvalid");
+        if (quote.DueMinor > 100_000_000) throw new ClientException("CheckoutInvalid");
         // The token is a SHA-256 of the whole quote serialised with an empty token, so any change
         // to a field changes it.
-        return receipt with { Token = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(receipt))) };
+        return quote with { Token = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(quote))) };
     }
 
     /// <summary>

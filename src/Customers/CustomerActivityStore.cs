@@ -5,7 +5,7 @@ using RalvaTec.Local.Workforce;
 namespace RalvaTec.Local.Customers;
 public sealed class CustomerActivityStore(string connectionString, Func<LocalSession?> session)
 {
-    private string cs=connectionString; private Func<LocalSession?> session=session;
+    private string connectionString=connectionString; private Func<LocalSession?> session=session;
     /// <summary>
     /// Times are stored in seconds and multiplied by 1000 to match the millisecond timestamps used
     /// by the other history sources.
@@ -20,12 +20,12 @@ public sealed class CustomerActivityStore(string connectionString, Func<LocalSes
         if(!names.Contains("customer_id")){c.CommandText="ALTER TABLE tanning_sessions ADD COLUMN customer_id TEXT REFERENCES customers(id)";c.ExecuteNonQuery();}
         if(!names.Contains("bed_name")){c.CommandText="ALTER TABLE tanning_sessions ADD COLUMN bed_name TEXT NOT NULL DEFAULT ''";c.ExecuteNonQuery();}
         c.CommandText="CREATE INDEX IF NOT EXISTS sessions_customer_time ON tanning_sessions(customer_id,ended DESC,id); CREATE INDEX IF NOT EXISTS refunds_sale ON financial_refunds(sale_id); CREATE INDEX IF NOT EXISTS sales_customer_time ON financial_sales(customer_id,paid_at DESC,id); PRAGMA user_version=13";c.ExecuteNonQuery();}
-    private SqliteConnection Open(){var db=new SqliteConnection(cs);db.Open();return db;}
+    private SqliteConnection Open(){var db=new SqliteConnection(connectionString);db.Open();return db;}
     /// <summary>
     /// Every read first checks the session; owner-only reads also require IsOwner, otherwise
     /// ManagementOnly is thrown.
     /// </summary>
-    private void Authorize(bool owner){new WorkforceStore(cs,session,null).CheckSession();if(owner&&session()?.IsOwner!=true)throw new ClientException("ManagementOnly");}
+    private void Authorize(bool owner){new WorkforceStore(connectionString,session,null).CheckSession();if(owner&&session()?.IsOwner!=true)throw new ClientException("ManagementOnly");}
     /// <summary>
     /// Reads columns by position; nullable columns are checked with IsDBNull before reading.
     /// </summary>

@@ -9,8 +9,8 @@ public static class StaffWeek
     /// </summary>
     public static string Period(DateTimeOffset now, TimeZoneInfo? zone = null)
     {
-        var tz = TimeZoneInfo.ConvertTime(now, zone ?? TimeZoneInfo.Local);
-        var day = tz.Date;
+        var local = TimeZoneInfo.ConvertTime(now, zone ?? TimeZoneInfo.Local);
+        var day = local.Date;
         // Days back to Monday: Sunday (0) gives 6, Monday (1) gives 0.
         var monday = day.AddDays(-((int)day.DayOfWeek + 6) % 7);
         return monday.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);

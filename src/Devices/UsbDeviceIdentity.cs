@@ -78,8 +78,8 @@ public sealed record UsbDeviceIdentity(
             var topologyReported = root.TryGetProperty("expanders", out var rows);
             // A report without "base_channels" falls back to "beds" as the base count; with no
             // expanders that equals the total, so the check after validation still holds.
-            var baseChannels = root.TryGetProperty("base_channels", out var base10)
-                ? base10.GetInt32()
+            var baseChannels = root.TryGetProperty("base_channels", out var reportedBase)
+                ? reportedBase.GetInt32()
                 : root.GetProperty("beds").GetInt32();
             if (topologyReported)
             {
@@ -89,7 +89,7 @@ public sealed record UsbDeviceIdentity(
                         row.GetProperty("device_id").GetString()!,
                         row.GetProperty("channels").GetInt32(),
                         row.GetProperty("start_channel").GetInt32(),
-                        row.TryGetProperty("model", out var erModel) ? erModel.GetString() : null));
+                        row.TryGetProperty("model", out var expanderModel) ? expanderModel.GetString() : null));
                 }
             }
 

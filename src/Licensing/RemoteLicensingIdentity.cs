@@ -47,7 +47,7 @@ GROUP BY json_extract(c.receipt,'$.Currency')
 public sealed record PendingOwnerAlert(Guid Id,string Sender,string Body,string Kind="message");
 public sealed class OwnerAlertStore
 {
- private string cs; public OwnerAlertStore(string connectionString)=>cs=connectionString;
+ private string connectionString; public OwnerAlertStore(string connectionString)=>this.connectionString=connectionString;
  internal static void Ensure(SqliteConnection db)
  {
   using var c=db.CreateCommand();c.CommandText="""
@@ -58,7 +58,7 @@ CREATE INDEX IF NOT EXISTS owner_alert_pending ON owner_alert_outbox(created_at)
  internal static void Enqueue(SqliteConnection db,SqliteTransaction tx,string key,string sender,string body)
  {using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="INSERT OR IGNORE INTO owner_alert_outbox(event_key,id,sender,body,created_at) VALUES($key,$id,$sender,$body,$at)";c.Parameters.AddWithValue("$key",key);c.Parameters.AddWithValue("$id",Guid.NewGuid().ToString());c.Parameters.AddWithValue("$sender",sender);c.Parameters.AddWithValue("$body",body);c.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));c.ExecuteNonQuery();}
  public void CaptureLampLimits()
- {using var db=new SqliteConnection(cs);db.Open();using var tx=db.BeginTransaction();CaptureLampLimits(db,tx);tx.Commit();}
+ {using var db=new SqliteConnection(connectionString);db.Open();using var tx=db.BeginTransaction();CaptureLampLimits(db,tx);tx.Commit();}
  internal static void CaptureLampLimits(SqliteConnection db,SqliteTransaction tx)
  {
   using var c=db.CreateCommand();c.Transaction=tx;
@@ -70,14 +70,14 @@ CREATE INDEX IF NOT EXISTS owner_alert_pending ON owner_alert_outbox(created_at)
   // on the same connection.
   var alerts=new List<(string Key,string Text)>();
   using(var r=c.ExecuteReader())while(r.Read())alerts.Add(($"lamps:{r.GetInt32(0)}:{r.GetInt64(4)}",$"Lamp replacement required.\nBed: {r.GetString(1)} (#{r.GetInt32(0)})\nLamp runtime: {(r.GetInt64(2)/3600m).ToString("0.00",CultureInfo.InvariantCulture)} h\nReplacement limit: {(r.GetInt64(3)/3600m).ToString("0.00",CultureInfo.InvariantCulture)} h"));
-  foreach(var a in alerts)Enqueue(db,tx,a.Key,"System",a.Text);
+  foreach(var alert in alerts)Enqueue(db,tx,alert.Key,"System",alert.Text);
  }
  /// <summary>
  /// At most ten unsent alerts are returned, oldest first; the kind comes from the event key prefix.
  /// </summary>
- public IReadOnlyList<PendingOwnerAlert> Pending(){using var db=new SqliteConnection(cs);db.Open();using var c=db.CreateCommand();c.CommandText="SELECT id,sender,body,event_key FROM owner_alert_outbox WHERE sent_at IS NULL ORDER BY created_at,id LIMIT 10";var l=new List<PendingOwnerAlert>();using var r=c.ExecuteReader();while(r.Read())l.Add(new(Guid.Parse(r.GetString(0)),r.GetString(1),r.GetString(2),r.GetString(3).StartsWith("lamps:",StringComparison.Ordinal)?"lamps":r.GetString(3).StartsWith("service:",StringComparison.Ordinal)?"service":"message"));return l;}
+ public IReadOnlyList<PendingOwnerAlert> Pending(){using var db=new SqliteConnection(connectionString);db.Open();using var c=db.CreateCommand();c.CommandText="SELECT id,sender,body,event_key FROM owner_alert_outbox WHERE sent_at IS NULL ORDER BY created_at,id LIMIT 10";var alerts=new List<PendingOwnerAlert>();using var r=c.ExecuteReader();while(r.Read())alerts.Add(new(Guid.Parse(r.GetString(0)),r.GetString(1),r.GetString(2),r.GetString(3).StartsWith("lamps:",StringComparison.Ordinal)?"lamps":r.GetString(3).StartsWith("service:",StringComparison.Ordinal)?"service":"message"));return alerts;}
  /// <summary>
  /// Only an unsent alert is updated, so a repeated acknowledgement keeps the first sent time.
  /// </summary>
- public void Acknowledge(Guid id){using var db=new SqliteConnection(cs);db.Open();using var c=db.CreateCommand();c.CommandText="UPDATE owner_alert_outbox SET sent_at=$at WHERE id=$id AND sent_at IS NULL";c.Parameters.AddWithValue("$id",id.ToString());c.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));c.ExecuteNonQuery();}
+ public void Acknowledge(Guid id){using var db=new SqliteConnection(connectionString);db.Open();using var c=db.CreateCommand();c.CommandText="UPDATE owner_alert_outbox SET sent_at=$at WHERE id=$id AND sent_at IS NULL";c.Parameters.AddWithValue("$id",id.ToString());c.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));c.ExecuteNonQuery();}
 }

@@ -7,12 +7,12 @@ namespace RalvaTec.Local.Statistics;
 
 public sealed class FinancialStore
 {
-    private readonly string connections;
+    private readonly string connectionString;
     private readonly Func<LocalSession?> session;
 
     public FinancialStore(string connectionString, Func<LocalSession?> session)
     {
-        connections = connectionString;
+        this.connectionString = connectionString;
         this.session = session;
     }
 
@@ -36,7 +36,7 @@ PRAGMA user_version=10;
     {
         // Foreign keys are enabled per connection, so the references to customers, beds and sales
         // are enforced.
-        var db = new SqliteConnection(new SqliteConnectionStringBuilder(connections) { ForeignKeys = true }.ToString());
+        var db = new SqliteConnection(new SqliteConnectionStringBuilder(connectionString) { ForeignKeys = true }.ToString());
         db.Open();
         return db;
     }
@@ -47,7 +47,7 @@ PRAGMA user_version=10;
     /// </summary>
     private string Actor(bool owner)
     {
-        new WorkforceStore(connections, session).CheckSession();
+        new WorkforceStore(connectionString, session).CheckSession();
         if (owner && session()?.IsOwner != true)
             throw new ClientException("ManagementOnly");
         return session()!.Actor;

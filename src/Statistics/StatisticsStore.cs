@@ -64,7 +64,7 @@ PRAGMA user_version=9;
     public SalonStatistics Read(DateOnly from, DateOnly to)
     {
         // One transaction keeps the bed, customer and employee counts consistent with each other.
-        Actor(owner: true); var (s, e) = Range(from, to); using var db = Open(); using var tx = db.BeginTransaction();
+        Actor(owner: true); var (start, end) = Range(from, to); using var db = Open(); using var tx = db.BeginTransaction();
         using var c = db.CreateCommand(); c.Transaction = tx;
         // Sessions that straddle the range are clipped to it, so a session from 23:30 to 00:30
         // adds 1800 seconds to each day.
@@ -74,14 +74,14 @@ SELECT b.number,b.name,b.controller_id IS NOT NULL,m.revision,m.lifetime_seconds
     (SELECT COUNT(*) FROM tanning_sessions s WHERE s.bed_number=b.number AND s.started<$end AND s.ended>$start),m.reset_by,m.reset_at
 FROM beds b JOIN bed_maintenance m ON m.bed_number=b.number ORDER BY b.number;
 """;
-        c.Parameters.AddWithValue("$start", s); c.Parameters.AddWithValue("$end", e);
+        c.Parameters.AddWithValue("$start", start); c.Parameters.AddWithValue("$end", end);
         var beds = new List<BedStatistics>();
         using (var r = c.ExecuteReader()) while (r.Read()) beds.Add(new(r.GetInt32(0), r.GetString(1), r.GetBoolean(2), r.GetInt64(3), r.GetInt64(4), r.GetInt64(5), r.GetInt64(6), r.GetInt64(7), r.GetInt64(8), r.GetInt64(9), r.IsDBNull(10) ? null : r.GetString(10), r.IsDBNull(11) ? null : DateTimeOffset.Parse(r.GetString(11), System.Globalization.CultureInfo.InvariantCulture)));
         c.CommandText = "SELECT count(*) FROM customers WHERE is_inactive=0"; var activeCustomers = Convert.ToInt32(c.ExecuteScalar());
         // The customer bounds are the same instants as the session range, written as round-trip
         // strings so julianday compares them as times.
         c.CommandText = "SELECT count(*) FROM customers WHERE julianday(created_at)>=julianday($from) AND julianday(created_at)<julianday($to)";
-        c.Parameters.AddWithValue("$from", DateTimeOffset.FromUnixTimeSeconds(s).ToString("O")); c.Parameters.AddWithValue("$to", DateTimeOffset.FromUnixTimeSeconds(e).ToString("O"));
+        c.Parameters.AddWithValue("$from", DateTimeOffset.FromUnixTimeSeconds(start).ToString("O")); c.Parameters.AddWithValue("$to", DateTimeOffset.FromUnixTimeSeconds(end).ToString("O"));
         var newCustomers = Convert.ToInt32(c.ExecuteScalar());
         c.CommandText = "SELECT count(*) FROM employees WHERE active=1"; var employees = Convert.ToInt32(c.ExecuteScalar());
         tx.Commit(); return new SalonStatistics(beds, activeCustomers, newCustomers, employees);
