@@ -158,23 +158,23 @@ public sealed partial class WorkforceStore
             if(row.Ends > ends)
                 final.Add(row with{Starts = ends,Id = Guid.NewGuid(),Revision = row.Revision + 1});
         }
-        if(employee is { } employeeRow)
+        if(employee is { } assignee)
         {
             // Overlap applies across regular and overtime.
-            if(final.Any(b => (b.EmployeeId == employeeRow ||
+            if(final.Any(b => (b.EmployeeId == assignee ||
                     (!overtime && b.Kind == "Regular" && b.Shift == shift)) &&
                     b.Starts < ends && b.Ends > starts))throw new ClientException("AttendanceOverlap");
-            var employeeName = PlanningName(db,tx,employeeRow);
+            var employeeName = PlanningName(db,tx,assignee);
             // An ordinary employee booking someone else only stores a proposal; the calendar rows
             // stay untouched, but the revision is bumped so stale clients see the change.
-            if(confirming is null && employeeRow != user.EmployeeId && !user.IsOwner &&
+            if(confirming is null && assignee != user.EmployeeId && !user.IsOwner &&
                 !user.IsSupervisor)
             {
                 // Employees may only propose bookings for others.
                 SaveBookingProposal(db,tx,user,intent with{Mode = assignmentMode},basis,editing);
                 CalendarChanged(db,tx,date);tx.Commit();return;
             }
-            final.Add(new WorkBooking(employeeRow,employeeName,date,shift,starts,ends,
+            final.Add(new WorkBooking(assignee,employeeName,date,shift,starts,ends,
                 overtime ? "Overtime" : "Regular",Guid.NewGuid(),user.EmployeeId,user.Actor,"Accepted",1,
                 assignmentMode,custom || !planningWindow));
         }

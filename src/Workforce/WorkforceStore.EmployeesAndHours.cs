@@ -93,13 +93,13 @@ public sealed partial class WorkforceStore {
             command.Parameters.AddWithValue("$supervisorTime", DateTimeOffset.UtcNow.ToString("O"));
             command.ExecuteNonQuery();
             foreach (var previousSupervisor in previous) {
-                using var custom = connection.CreateCommand();
-                custom.Transaction = transaction;
-                custom.CommandText = "UPDATE customers SET staff_allowance_configured=0,revision=revision+1,updated_by=$actor,updated_at=$now WHERE employee_id=$employee AND is_owner=0";
-                custom.Parameters.AddWithValue("$actor", actor);
-                custom.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
-                custom.Parameters.AddWithValue("$employee", previousSupervisor);
-                custom.ExecuteNonQuery();
+                using var customer = connection.CreateCommand();
+                customer.Transaction = transaction;
+                customer.CommandText = "UPDATE customers SET staff_allowance_configured=0,revision=revision+1,updated_by=$actor,updated_at=$now WHERE employee_id=$employee AND is_owner=0";
+                customer.Parameters.AddWithValue("$actor", actor);
+                customer.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
+                customer.Parameters.AddWithValue("$employee", previousSupervisor);
+                customer.ExecuteNonQuery();
                 Audit(connection, transaction, previousSupervisor, "SalonSupervisorChanged", actor, "{\"IsSupervisor\":true}", "{\"IsSupervisor\":false}");
             }
         }

@@ -12,7 +12,7 @@ namespace RalvaTec.Local.Workforce;
 public sealed partial class WorkforceStore
 {
     public void RequestLeave(DateOnly from, DateOnly to, string note)
-    { if(from>to || to.DayNumber-from.DayNumber>365 || note.Length>500 || from.Year<1900 || to.Year>2199) throw new ClientException("ScheduleInvalid"); using var db=Open(); using var tx=db.BeginTransaction(); var s=Current(db,tx); if(s.IsOwner || s.EmployeeId is null) throw new ClientException("InvalidCredentials"); using var c=db.CreateCommand(); c.Transaction=tx; c.Parameters.AddWithValue("$employee",s.EmployeeId.ToString()); c.Parameters.AddWithValue("$start",from.ToString("yyyy-MM-dd")); c.Parameters.AddWithValue("$end",to.ToString("yyyy-MM-dd"));
+    { if(from>to || to.DayNumber-from.DayNumber>365 || note.Length>500 || from.Year<1900 || to.Year>2199) throw new ClientException("ScheduleInvalid"); using var db=Open(); using var tx=db.BeginTransaction(); var session=Current(db,tx); if(session.IsOwner || session.EmployeeId is null) throw new ClientException("InvalidCredentials"); using var c=db.CreateCommand(); c.Transaction=tx; c.Parameters.AddWithValue("$employee",session.EmployeeId.ToString()); c.Parameters.AddWithValue("$start",from.ToString("yyyy-MM-dd")); c.Parameters.AddWithValue("$end",to.ToString("yyyy-MM-dd"));
       // Leave may not overlap any pending or approved attendance entry of the employee that is not
       // tied to a calendar source.
       c.CommandText="SELECT count(*) FROM attendance_entries WHERE employee_id=$employee AND date BETWEEN $start AND $end AND status IN('Pending','Approved') AND calendar_source IS NULL"; if((long)c.ExecuteScalar()!>0) throw new ClientException("ScheduleLeaveConflict");
@@ -22,17 +22,17 @@ public sealed partial class WorkforceStore
       var id=Guid.NewGuid(); c.Parameters.AddWithValue("$id",id.ToString()); c.Parameters.AddWithValue("$note",note.Trim()); c.CommandText="INSERT INTO employee_leave(id,employee_id,starts,ends,note,status) VALUES($id,$employee,$start,$end,$note,'Pending')"; c.ExecuteNonQuery();
       // The outbox row is written in the same transaction as the request, so a committed request
       // is always queued for e-mail.
-      c.CommandText="INSERT INTO leave_email_outbox(request_id) VALUES($id)";c.ExecuteNonQuery();Audit(db,tx,id.ToString(),"LeaveRequested",s.Actor,null,JsonSerializer.Serialize(new{from,to,note=note.Trim()})); tx.Commit(); }
+      c.CommandText="INSERT INTO leave_email_outbox(request_id) VALUES($id)";c.ExecuteNonQuery();Audit(db,tx,id.ToString(),"LeaveRequested",session.Actor,null,JsonSerializer.Serialize(new{from,to,note=note.Trim()})); tx.Commit(); }
     /// <summary>
     /// Owners, and supervisors acting on someone else's request, may decide; staff may only
     /// withdraw their own pending request. An approved request can afterwards only be cancelled by
     /// management.
     /// </summary>
     public void DecideLeave(Guid id,string status,string reason)
-    { if(status is not("Approved" or "Rejected" or "Cancelled") || reason.Trim().Length is<1 or>500) throw new ClientException("ScheduleReasonRequired"); using var db=Open(); using var tx=db.BeginTransaction(); var s=Current(db,tx); using var c=db.CreateCommand();c.Transaction=tx;c.Parameters.AddWithValue("$id",id.ToString())
-      ;c.CommandText="SELECT employee_id,status,starts,ends FROM employee_leave WHERE id=$id"; string employee,current,start,end; using(var r=c.ExecuteReader()){if(!r.Read()) throw new ClientException("WorkforceChanged");employee=r.GetString(0);current=r.GetString(1);start=r.GetString(2);end=r.GetString(3);} bool management=s.IsOwner || (s.IsSupervisor && employee!=s.EmployeeId.ToString()); if(!management && !(status=="Cancelled" && employee==s.EmployeeId.ToString() && current=="Pending")) throw new ClientException("ManagementOnly"); if(current!="Pending" && !(management && current=="Approved" && status=="Cancelled")) throw new ClientException("WorkforceChanged"); if(status=="Approved")
+    { if(status is not("Approved" or "Rejected" or "Cancelled") || reason.Trim().Length is<1 or>500) throw new ClientException("ScheduleReasonRequired"); using var db=Open(); using var tx=db.BeginTransaction(); var session=Current(db,tx); using var c=db.CreateCommand();c.Transaction=tx;c.Parameters.AddWithValue("$id",id.ToString())
+      ;c.CommandText="SELECT employee_id,status,starts,ends FROM employee_leave WHERE id=$id"; string employee,current,start,end; using(var r=c.ExecuteReader()){if(!r.Read()) throw new ClientException("WorkforceChanged");employee=r.GetString(0);current=r.GetString(1);start=r.GetString(2);end=r.GetString(3);} bool management=session.IsOwner || (session.IsSupervisor && employee!=session.EmployeeId.ToString()); if(!management && !(status=="Cancelled" && employee==session.EmployeeId.ToString() && current=="Pending")) throw new ClientException("ManagementOnly"); if(current!="Pending" && !(management && current=="Approved" && status=="Cancelled")) throw new ClientException("WorkforceChanged"); if(status=="Approved")
       {c.Parameters.AddWithValue("$employee",employee);c.Parameters.AddWithValue("$start",start);c.Parameters.AddWithValue("$end",end)
-      ;c.CommandText="SELECT (SELECT count(*) FROM work_bookings WHERE employee_id=$employee AND date BETWEEN $start AND $end) + (SELECT count(*) FROM attendance_entries WHERE employee_id=$employee AND date BETWEEN $start AND $end AND status IN('Pending','Approved'))"; if((long)c.ExecuteScalar()!>0) throw new ClientException("ScheduleLeaveConflict");} c.Parameters.AddWithValue("$status",status);c.Parameters.AddWithValue("$reason",reason.Trim());c.CommandText="UPDATE employee_leave SET status=$status,decision_reason=$reason WHERE id=$id";c.ExecuteNonQuery();Audit(db,tx,id.ToString(),"LeaveDecision",s.Actor,current,JsonSerializer.Serialize(new{status,reason=reason.Trim()})); tx.Commit(); }
+      ;c.CommandText="SELECT (SELECT count(*) FROM work_bookings WHERE employee_id=$employee AND date BETWEEN $start AND $end) + (SELECT count(*) FROM attendance_entries WHERE employee_id=$employee AND date BETWEEN $start AND $end AND status IN('Pending','Approved'))"; if((long)c.ExecuteScalar()!>0) throw new ClientException("ScheduleLeaveConflict");} c.Parameters.AddWithValue("$status",status);c.Parameters.AddWithValue("$reason",reason.Trim());c.CommandText="UPDATE employee_leave SET status=$status,decision_reason=$reason WHERE id=$id";c.ExecuteNonQuery();Audit(db,tx,id.ToString(),"LeaveDecision",session.Actor,current,JsonSerializer.Serialize(new{status,reason=reason.Trim()})); tx.Commit(); }
     public IReadOnlyList<EmploymentCustomer> FindEmploymentCustomers(string search)
     {
         // Search input is cut to 200 characters and at most 12 terms; every term must match name
@@ -143,21 +143,21 @@ public sealed partial class WorkforceStore
         var today = DateOnly.FromDateTime(workClock.GetLocalNow().Date);
         foreach (var snapshot in snapshots)
         {
-            var requestedDay = snapshot.Day;
-            var date = requestedDay.Date;
+            var previousDay = snapshot.Day;
+            var date = previousDay.Date;
             var day = Day(db, tx, date);
             var opening = OpeningWithoutOverride(db, tx, date);
             // A day counts as changed when either its effective shifts or the opening hours
             // without an override differ from the snapshot taken before the edit; unchanged days
             // are skipped without writing or auditing.
             var changed =
-                requestedDay.Closed != day.Closed
-                || !requestedDay.Shifts.SequenceEqual(day.Shifts)
+                previousDay.Closed != day.Closed
+                || !previousDay.Shifts.SequenceEqual(day.Shifts)
                 || snapshot.Opening.Closed != opening.Closed
                 || !snapshot.Opening.Shifts.SequenceEqual(opening.Shifts);
             if (!changed)
                 continue;
-            // Days up to and including today only get the requested shifts stored as a rule; their
+            // Days up to and including today keep their previous shifts, stored as a rule; their
             // bookings and pending requests are left as they are and none of the checks below
             // apply.
             if (date <= today)
@@ -169,7 +169,7 @@ public sealed partial class WorkforceStore
                 historic.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd"));
                 historic.Parameters.AddWithValue(
                     "$payload",
-                    JsonSerializer.Serialize(requestedDay.Shifts)
+                    JsonSerializer.Serialize(previousDay.Shifts)
                 );
                 historic.ExecuteNonQuery();
                 continue;
@@ -178,7 +178,7 @@ public sealed partial class WorkforceStore
                 throw new ClientException("ScheduleBooked");
             // A custom day may not keep any shift that reaches outside the single opening window.
             if (
-                requestedDay.Custom
+                previousDay.Custom
                 && day.Shifts.Any(shift =>
                     shift.Starts < opening.Shifts[0].Starts || shift.Ends > opening.Shifts[0].Ends
                 )
@@ -191,8 +191,8 @@ public sealed partial class WorkforceStore
                 .ToHashSet();
             if (missingNumbers.Count > 0)
             {
-                var retained = requestedDay.Shifts.ToList();
-                // Only a missing shift 2 can be rebuilt, and only when the requested day does not
+                var retained = previousDay.Shifts.ToList();
+                // Only a missing shift 2 can be rebuilt, and only when the previous day does not
                 // already have one; its hours span the earliest start and latest end of the
                 // bookings and pending requests that still use it.
                 foreach (

@@ -171,7 +171,7 @@ public sealed partial class WorkforceStore
     /// An employee already booked at this minute is on their own shift. Otherwise the first Regular
     /// booking active at this minute is returned as the one being covered.
     /// </summary>
-    private static (bool IsTan, Guid? ReplacesId, string? ReplacedName) ClockPlan(SqliteConnection db,SqliteTransaction tx,DateOnly date,int minute,Guid employee)
+    private static (bool ScheduledNow, Guid? ReplacesId, string? ReplacedName) ClockPlan(SqliteConnection db,SqliteTransaction tx,DateOnly date,int minute,Guid employee)
     {
         // The interval is half-open: a booking ending at the current minute no longer counts.
         var rows=DayBookings(db,tx,date).Where(b=>b.Starts<=minute && b.Ends>minute).ToArray();
@@ -184,11 +184,11 @@ public sealed partial class WorkforceStore
     {
         using var db=Open(); using var tx=db.BeginTransaction(); var session=Current(db,tx,false);
         if(session.EmployeeId is null) return new(null,null,false,null,0);
-        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText="SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString()!);
+        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText="SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString());
         AttendanceEntry? open=null; using(var reader=command.ExecuteReader()) if(reader.Read()) open=ReadAttendance(reader);
         var local=workClock.GetLocalNow(); var plan=ClockPlan(db,tx,DateOnly.FromDateTime(local.Date),(int)local.TimeOfDay.TotalMinutes,session.EmployeeId.Value);
         command.CommandText="SELECT count(*) FROM work_booking_requests WHERE employee_id=$employee AND state='Pending'"; var bookings=Convert.ToInt32(command.ExecuteScalar()); tx.Commit();
-        return new(session.EmployeeId,open,plan.IsTan,plan.ReplacedName,bookings);
+        return new(session.EmployeeId,open,plan.ScheduledNow,plan.ReplacedName,bookings);
     }
 
     public Guid StartCurrentWork(string? kind=null,Guid? operationId=null)
@@ -202,7 +202,7 @@ public sealed partial class WorkforceStore
     {
         using var db=Open(); using var tx=db.BeginTransaction(); var session=Current(db,tx,false);
         if(session.EmployeeId is null) throw new ClientException("EmployeeInvalid");
-        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText="SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString()!);
+        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText="SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString());
         AttendanceEntry open; using(var reader=command.ExecuteReader()) { if(!reader.Read()) return false; open=ReadAttendance(reader); }
         var now=workClock.GetUtcNow(); var local=workClock.GetLocalNow();
         // Without a stored clock-in time, the start is rebuilt from the entry's date and minute in

@@ -110,31 +110,31 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
         var actor=Current(db,tx);
         // Owners choose the employee. On a clock start with no employee given, they fall back to
         // their own employee id. Non-owners always act as themselves.
-        var e=actor.IsOwner?employee??(clockStart is null?null:actor.EmployeeId)??throw new ClientException("EmployeeInvalid"):actor.EmployeeId!.Value;
-        if(!actor.IsOwner&&employee is not null&&employee!=e)throw new ClientException("ManagementOnly");
+        var worker=actor.IsOwner?employee??(clockStart is null?null:actor.EmployeeId)??throw new ClientException("EmployeeInvalid"):actor.EmployeeId!.Value;
+        if(!actor.IsOwner&&employee is not null&&employee!=worker)throw new ClientException("ManagementOnly");
         if(clockStart is not null)
         {
-            var role=ClockPlan(db,tx,date,starts,e);
-            // When the clock plan marks a cover, the start is stored as Regular, and a kind chosen
-            // by the caller is rejected as stale.
-            if(role.IsTan)
+            var plan=ClockPlan(db,tx,date,starts,worker);
+            // When the clock plan finds the worker booked now, the start is stored as Regular, and a
+            // kind chosen by the caller is rejected as stale.
+            if(plan.ScheduledNow)
             {
                 if(kind is not null)throw new ClientException("WorkforceChanged");kind="Regular";
             }
             else
             {
                 if(kind is not ("Cover" or "Support" or "Overtime"))throw new ClientException("WorkStartChoiceRequired");
-                if(kind=="Cover")_=role.ReplacesId??throw new ClientException("WorkCoverUnavailable");
+                if(kind=="Cover")_=plan.ReplacesId??throw new ClientException("WorkCoverUnavailable");
                 // Overtime never records a replaced person. For Cover and Support, the planned
                 // replacement comes from the clock plan, and the kind also becomes the reason.
-                replaces=kind=="Overtime"?null:role.ReplacesId;reason=kind;
+                replaces=kind=="Overtime"?null:plan.ReplacesId;reason=kind;
             }
         }
         kind??=replaces is null?"Regular":"Cover";
         if(kind is not("Regular"or"Cover"or"Support"or"Overtime"))throw new ClientException("WorkforceChanged");
-        if(replaces==e)throw new ClientException("AttendanceReplacementInvalid");
+        if(replaces==worker)throw new ClientException("AttendanceReplacementInvalid");
         using var resolve=db.CreateCommand();resolve.Transaction=tx;
-        resolve.Parameters.AddWithValue("$employee",e.ToString());resolve.Parameters.AddWithValue("$date",date.ToString("yyyy-MM-dd"));
+        resolve.Parameters.AddWithValue("$employee",worker.ToString());resolve.Parameters.AddWithValue("$date",date.ToString("yyyy-MM-dd"));
         resolve.CommandText="SELECT name FROM employees WHERE id=$employee AND active=1";
         var name=resolve.ExecuteScalar() as string??throw new ClientException("EmployeeInvalid");
         var id=operationId??Guid.NewGuid();if(id==Guid.Empty)throw new ClientException("WorkforceChanged");
@@ -145,7 +145,7 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
         if((long)resolve.ExecuteScalar()!>0)
         {
             var existing=Attendance(db,tx,id);
-            if(existing.EmployeeId!=e||existing.Date!=date||existing.Starts!=starts||existing.ReplacesId!=replaces||existing.Reason!=reason||existing.Kind!=kind)
+            if(existing.EmployeeId!=worker||existing.Date!=date||existing.Starts!=starts||existing.ReplacesId!=replaces||existing.Reason!=reason||existing.Kind!=kind)
                 throw new ClientException("WorkforceChanged");
             return id;
         }
@@ -157,7 +157,7 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
         // matches no booking row and leaves shift null. Otherwise the booking looked up belongs to
         // the replaced person when there is one, and to the worker when there isn't; of several,
         // one still running at the start minute comes first.
-        var planned=kind is "Support" or "Overtime"&&replaces is null?Guid.Empty:replaces??e;
+        var planned=kind is "Support" or "Overtime"&&replaces is null?Guid.Empty:replaces??worker;
         resolve.Parameters.AddWithValue("$planned",planned.ToString());resolve.Parameters.AddWithValue("$minute",starts);
         resolve.CommandText="SELECT b.shift,e.name FROM work_bookings b JOIN employees e ON e.id=b.employee_id WHERE b.date=$date AND b.employee_id=$planned ORDER BY b.ends<=$minute,b.starts";
         int? shift=null;var replacedName="";
@@ -179,7 +179,7 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
         if(replaces is not null&&(planning is null||starts>=planning.Ends||starts<planning.Starts))throw new ClientException("AttendanceReplacementInvalid");
         // The open entry is checked as running to 1440, the end of the day, so any later entry
         // that day for the same people counts as an overlap.
-        CheckActualOverlap(db,tx,e,kind=="Cover"?replaces:null,date,starts,1440,id);
+        CheckActualOverlap(db,tx,worker,kind=="Cover"?replaces:null,date,starts,1440,id);
         resolve.Parameters.AddWithValue("$name",name);
         resolve.Parameters.AddWithValue("$starts",starts);
         resolve.Parameters.AddWithValue("$replaces",replaces?.ToString()??(object)DBNull.Value);
@@ -193,7 +193,7 @@ SELECT count(*) FROM attendance_entries WHERE id<>$id AND date=$date AND status 
         resolve.Parameters.AddWithValue("$clockStart",clockStart?.ToString("O")??(object)DBNull.Value);
         resolve.CommandText="INSERT INTO attendance_entries(id,employee_id,employee_name,date,starts,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,created_by,created_at,attendance_kind,clock_started_at) VALUES($id,$employee,$name,$date,$starts,$replaces,$replacesName,$shift,$plannedStart,$plannedEnd,$reason,$actor,$now,$kind,$clockStart)";
         resolve.ExecuteNonQuery();
-        Audit(db,tx,id.ToString(),"AttendanceStarted",actor.Actor,null,JsonSerializer.Serialize(new{Employee=e,Date=date,Starts=starts,ReplacesId=replaces,Reason=reason,Shift=shift,Planning=planning,Kind=kind,ClockStart=clockStart}));
+        Audit(db,tx,id.ToString(),"AttendanceStarted",actor.Actor,null,JsonSerializer.Serialize(new{Employee=worker,Date=date,Starts=starts,ReplacesId=replaces,Reason=reason,Shift=shift,Planning=planning,Kind=kind,ClockStart=clockStart}));
         tx.Commit();return id;
     }
     public void EndAttendance(Guid id,long revision,int ends,string reason="")
