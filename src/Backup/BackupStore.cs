@@ -76,7 +76,7 @@ public sealed class BackupStore(string connectionString, string directory,
     /// </summary>
     public BackupSettings ReadSettings() =>
         Read(SettingsPath,
-            new BackupSettings(false, null, null, 30, 30, false));
+            new BackupSettings());
 
     public BackupState ReadState() =>
         Read(StatePath, new BackupState(null, null, null, null, null, null, null, null));
@@ -143,8 +143,7 @@ public sealed class BackupStore(string connectionString, string directory,
             if (!OperatingSystem.IsWindows())
                 File.SetUnixFileMode(KeyPath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
-        var key = File.ReadAllBytes(KeyPath);
-        return key;
+        return File.ReadAllBytes(KeyPath);
     }
 
     /// <summary>

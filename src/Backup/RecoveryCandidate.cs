@@ -71,7 +71,7 @@ public sealed class RecoveryCandidate:IDisposable
             throw new Storage.ClientException("InvalidCredentials");
 
         var safeTarget=Path.GetFullPath(targetDirectory);
-        settings??=new(false,null,null,30,30,false);
+        settings??=new();
         // Only one recovery may be pending for a target directory.
         if(File.Exists(BackupRecovery.PendingPath(safeTarget)))
             throw new Storage.ClientException("RecoveryAlreadyPending");

@@ -26,7 +26,7 @@ public sealed class CustomerStore(string connectionString, Func<LocalSession?>? 
     /// </summary>
     public CustomerRecord Get(Guid id,DateTimeOffset now)
     {
-        if(session is not null)new WorkforceStore(connectionString,session!).CheckSession();
+        if(session is not null)new WorkforceStore(connectionString,session).CheckSession();
         CreditExpiry.Prepare(connectionString,now,id);
         using var db=Open();using var c=db.CreateCommand();
         c.CommandText="SELECT id,first_name,last_name,phone,email,language,minute_balance,money_balance_minor,is_staff,staff_monthly_limit,staff_remaining,staff_period,is_inactive,age_verified,note,revision,updated_by,updated_at,age_verified_at,age_verified_by,age_document_type,age_revocation_reason,age_revoked_by,age_revoked_at,number,staff_allowance_configured,employee_id,is_owner,wallet_id,is_service,nickname,nfc_uid FROM customers WHERE id=$id";

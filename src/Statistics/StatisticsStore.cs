@@ -57,8 +57,8 @@ PRAGMA user_version=9;
     static (long From, long To) Range(DateOnly from, DateOnly to)
     {
         if (to < from || to.DayNumber - from.DayNumber > 3660 || to == DateOnly.MaxValue) throw new ClientException("StatisticsRangeInvalid");
-        return ((long)new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local)).ToUnixTimeSeconds(),
-                (long)new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Local)).ToUnixTimeSeconds());
+        return (new DateTimeOffset(from.ToDateTime(TimeOnly.MinValue, DateTimeKind.Local)).ToUnixTimeSeconds(),
+                new DateTimeOffset(to.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Local)).ToUnixTimeSeconds());
     }
 
     public SalonStatistics Read(DateOnly from, DateOnly to)

@@ -54,7 +54,7 @@ public sealed partial class WorkforceStore {
         // rows gives 3 pages of 50.
         var total = Convert.ToInt32(cmd.ExecuteScalar()); page = Math.Clamp(page, 1, Math.Max(1, (total + 49) / 50)); cmd.Parameters.AddWithValue("$offset", (page - 1) * 50);
         // Ordering ends with id so rows sharing date and start keep a stable order across pages.
-        cmd.CommandText = "SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE date BETWEEN $start AND $end AND ($owner=1 OR employee_id=$employee) ORDER BY date DESC,starts DESC,id LIMIT 50 OFFSET $offset";
+        cmd.CommandText = $"SELECT {AttendanceColumns} FROM attendance_entries WHERE date BETWEEN $start AND $end AND ($owner=1 OR employee_id=$employee) ORDER BY date DESC,starts DESC,id LIMIT 50 OFFSET $offset";
         var rows = new List<AttendanceEntry>(); using (var r = cmd.ExecuteReader()) while (r.Read()) rows.Add(ReadAttendance(r));
         tx.Commit(); return new AttendancePage(rows, total, page);
     }
@@ -62,7 +62,7 @@ public sealed partial class WorkforceStore {
     public IReadOnlyList<AttendanceEntry> ReadOpenAttendance(bool ownOnly = false) {
         using var db = Open(); using var cmd = db.CreateCommand();
         var session = Current(db, null, writer: false);
-        cmd.CommandText = "SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE status='Pending' AND ends IS NULL AND ($owner=1 OR employee_id=$employee) ORDER BY date,starts,id"; cmd.Parameters.AddWithValue("$employee", session.EmployeeId?.ToString() ?? ""); cmd.Parameters.AddWithValue("$owner", session.IsOwner && !ownOnly);
+        cmd.CommandText = $"SELECT {AttendanceColumns} FROM attendance_entries WHERE status='Pending' AND ends IS NULL AND ($owner=1 OR employee_id=$employee) ORDER BY date,starts,id"; cmd.Parameters.AddWithValue("$employee", session.EmployeeId?.ToString() ?? ""); cmd.Parameters.AddWithValue("$owner", session.IsOwner && !ownOnly);
         using var r = cmd.ExecuteReader(); var rows = new List<AttendanceEntry>(); while (r.Read()) rows.Add(ReadAttendance(r)); return rows;
     }
 
@@ -120,7 +120,7 @@ public sealed partial class WorkforceStore {
         var bookings = DayBookings(db, tx, date);
         var desired = new HashSet<string>();
         using var cmd = db.CreateCommand(); cmd.Transaction = tx; cmd.Parameters.AddWithValue("$date", date.ToString("yyyy-MM-dd"));
-        cmd.CommandText = "SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE date=$date AND calendar_source IS NULL AND status='Pending' AND ends IS NULL AND planned_ends IS NOT NULL";
+        cmd.CommandText = $"SELECT {AttendanceColumns} FROM attendance_entries WHERE date=$date AND calendar_source IS NULL AND status='Pending' AND ends IS NULL AND planned_ends IS NOT NULL";
         var clocked = new List<AttendanceEntry>(); using (var r = cmd.ExecuteReader()) while (r.Read()) clocked.Add(ReadAttendance(r));
         // Manual clock-ins left open past their planned end are closed at the planned end and
         // approved by System. PlannedEnds is compared against dayMinutes.

@@ -54,7 +54,7 @@ public sealed partial class WorkforceStore
     static WorkBookingRequest? FindBookingRequest(SqliteConnection db,SqliteTransaction tx,Guid id)
     {
         using var command=db.CreateCommand();command.Transaction=tx;
-        command.CommandText="SELECT r.id,r.creator_id,r.creator_name,r.employee_id,e.name,r.date,r.intent,r.basis,r.state,r.revision FROM work_booking_requests r JOIN employees e ON e.id=r.employee_id WHERE r.id=$id";
+        command.CommandText=$"SELECT {RequestColumns} FROM work_booking_requests r JOIN employees e ON e.id=r.employee_id WHERE r.id=$id";
         command.Parameters.AddWithValue("$id",id.ToString());using var reader=command.ExecuteReader();return reader.Read()?ReadRequest(reader):null;
     }
     static WorkBookingRequest BookingRequest(SqliteConnection db,SqliteTransaction tx,Guid id)
@@ -68,7 +68,7 @@ public sealed partial class WorkforceStore
     static List<WorkBookingRequest> Requests(SqliteConnection db,SqliteTransaction tx,string filter,params(string,object)[] parameters)
     {
         using var command=db.CreateCommand();command.Transaction=tx;
-        command.CommandText="SELECT r.id,r.creator_id,r.creator_name,r.employee_id,e.name,r.date,r.intent,r.basis,r.state,r.revision FROM work_booking_requests r JOIN employees e ON e.id=r.employee_id WHERE "+filter+" ORDER BY r.date,r.created_at";
+        command.CommandText=$"SELECT {RequestColumns} FROM work_booking_requests r JOIN employees e ON e.id=r.employee_id WHERE "+filter+" ORDER BY r.date,r.created_at";
         foreach(var (name,value)in parameters)command.Parameters.AddWithValue(name,value);using var reader=command.ExecuteReader();
         var result=new List<WorkBookingRequest>();while(reader.Read())result.Add(ReadRequest(reader));return result;
     }

@@ -184,7 +184,7 @@ public sealed partial class WorkforceStore
     {
         using var db=Open(); using var tx=db.BeginTransaction(); var session=Current(db,tx,false);
         if(session.EmployeeId is null) return new(null,null,false,null,0);
-        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText="SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString());
+        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText=$"SELECT {AttendanceColumns} FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString());
         AttendanceEntry? open=null; using(var reader=command.ExecuteReader()) if(reader.Read()) open=ReadAttendance(reader);
         var local=workClock.GetLocalNow(); var plan=ClockPlan(db,tx,DateOnly.FromDateTime(local.Date),(int)local.TimeOfDay.TotalMinutes,session.EmployeeId.Value);
         command.CommandText="SELECT count(*) FROM work_booking_requests WHERE employee_id=$employee AND state='Pending'"; var bookings=Convert.ToInt32(command.ExecuteScalar()); tx.Commit();
@@ -202,7 +202,7 @@ public sealed partial class WorkforceStore
     {
         using var db=Open(); using var tx=db.BeginTransaction(); var session=Current(db,tx,false);
         if(session.EmployeeId is null) throw new ClientException("EmployeeInvalid");
-        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText="SELECT id,revision,employee_id,employee_name,date,starts,ends,replaces_id,replaces_name,shift,planned_starts,planned_ends,reason,status,decision_reason,created_by,created_at,decided_by,decided_at,attendance_kind,clock_started_at,clock_ended_at,calendar_source FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString());
+        using var command=db.CreateCommand(); command.Transaction=tx; command.CommandText=$"SELECT {AttendanceColumns} FROM attendance_entries WHERE employee_id=$employee AND status='Pending' AND ends IS NULL"; command.Parameters.AddWithValue("$employee",session.EmployeeId.ToString());
         AttendanceEntry open; using(var reader=command.ExecuteReader()) { if(!reader.Read()) return false; open=ReadAttendance(reader); }
         var now=workClock.GetUtcNow(); var local=workClock.GetLocalNow();
         // Without a stored clock-in time, the start is rebuilt from the entry's date and minute in
