@@ -23,10 +23,10 @@ public sealed record OpeningDay(
 /// <param name="IsOwner">Owner rows are not editable here.</param>
 /// <param name="IsSupervisor">Supervisor rows keep their non-staff permissions locked.</param>
 /// <param name="Role">
-/// The employee's permanent job. Setting it explicitly marks the account service
-/// staff (<see cref="EmployeeRole.Service"/>) or retail staff
-/// (<see cref="EmployeeRole.Retail"/>); leaving it <see langword="null"/> falls back to
-/// the legacy rule of service staff holding a <see cref="EmployeeStaffSettings"/> row.
+/// The employee's permanent job. Setting it explicitly picks the role
+/// (<see cref="EmployeeRole.Staff"/>, <see cref="EmployeeRole.StockAssistant"/>,
+/// <see cref="EmployeeRole.SalonManager"/> or <see cref="EmployeeRole.CoOwner"/>); leaving it
+/// <see langword="null"/> falls back to the IsOwner, IsSupervisor and CanAdjustShopStock flags.
 /// Independent of show/hide in roster editing and of per-shift choice afterwards.
 /// </param>
 /// <param name="RequirePasswordChange">
@@ -42,8 +42,8 @@ public sealed record EmployeeInput(
     EmployeeRole? Role = null, bool RequirePasswordChange = false, Guid? CustomerId = null)
 {
     /// <summary>
-    /// Plain text, ignored after creation. Blank means the matching console
-    /// identity number.
+    /// Plain text, 8 to 128 characters for a new account; blank on an edit keeps the
+    /// current password.
     /// </summary>
     public string Password { get; init; } = Password;
 }
